@@ -1,0 +1,43 @@
+using System;
+
+namespace EvneZoService
+{
+    /// <summary>
+    /// Beta feedback record. Strings start empty rather than null, and TimeStamp stays null until
+    /// it is set.
+    /// </summary>
+    public class BetaComment
+    {
+            public int Id { get; set; }
+
+            public string Guid {get; set;}
+
+            public DateTime? TimeStamp { get; set; }
+
+            public string Version { get; set; }
+
+            public int Rating { get; set; }
+
+            public string Type { get; set; }
+
+            public string Comment { get; set; } 
+
+            public string Email { get; set; }
+            public string LogFile { get; set; }
+
+        public BetaComment()
+        {
+            Id = 0;
+            Type = "";
+            Rating = 0;
+            Version = "";
+            Comment = "";
+            Email = "";
+            LogFile = "";
+            // Placeholder Guid made of twenty zeros, used when no identifier has been assigned.
+            Guid = "00000000000000000000";
+
+
+        }
+     }
+}
