@@ -100,14 +100,14 @@ namespace Belnenex
         /// <summary>
         /// Bulk-encrypt all .txt and .json files under a directory.
         /// </summary>
-        public static int EncryptDirectoryTextAndJson(string directoryPath, bool recursive = true)
+        public static int EncryptDirectoryTextAndJson(string directoryPath, bool recurse = true)
         {
             if (string.IsNullOrWhiteSpace(directoryPath))
                 throw new ArgumentException("Directory path is required.", nameof(directoryPath));
             if (!Directory.Exists(directoryPath))
                 throw new DirectoryNotFoundException("Directory not found: " + directoryPath);
 
-            var opt = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+            var opt = recurse ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
             int count = 0;
 
             // EncryptFileInPlace re-encrypts files that are already NL01, so every matching file
@@ -129,14 +129,14 @@ namespace Belnenex
         /// Counts only files that were NL01 before the call; plaintext files are skipped and not
         /// counted.
         /// </summary>
-        public static int DecryptDirectoryTextAndJson(string directoryPath, bool recursive = true)
+        public static int DecryptDirectoryTextAndJson(string directoryPath, bool recurse = true)
         {
             if (string.IsNullOrWhiteSpace(directoryPath))
                 throw new ArgumentException("Directory path is required.", nameof(directoryPath));
             if (!Directory.Exists(directoryPath))
                 throw new DirectoryNotFoundException("Directory not found: " + directoryPath);
 
-var opt = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+var opt = recurse ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
 int count = 0;
 
 foreach (var file in Directory.EnumerateFiles(directoryPath, "*.*", opt))

@@ -13,7 +13,7 @@ namespace Belnenex
     /// Per-process sample record: the total fields are running sums, each divided by its own sample
     /// count when averaged.
     /// </summary>
-    public class AppInfo
+    public partial class AppInfo
     {
         public int Id { get; set; }
         public string? GUID { get; set; }

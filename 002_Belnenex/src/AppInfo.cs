@@ -7,20 +7,14 @@ namespace Belnenex
     /// Request body for the AddMetrics endpoint; JsonProperty names fix the wire keys, so renaming
     /// a C# property leaves the payload unchanged.
     /// </summary>
-    public class AppInfo
+    public partial class AppInfo
     {
-        [JsonProperty("Name")]
-        public string? Name { get; set; }
-
         [JsonProperty("Version")]
         public string? Version { get; set; }
 
         [JsonProperty("LatestVersion")]
         public string? LatestVersion { get; set; }
 
-
-        [JsonProperty("CPU")]
-        public string? CPU { get; set; }
 
         [JsonProperty("GPU")]
         public string? GPU { get; set; }

@@ -575,7 +575,7 @@ public sealed class Conversations
         finally { _lock.ExitReadLock(); }
     }
 
-    public IReadOnlyList<(Conversation Conversation, Query Query)> SearchAll(string term)
+    public IReadOnlyList<(Conversation conversation, Query convoquery)> SearchAll(string term)
     {
         var results = new List<(Conversation, Query)>();
         // A blank term returns an empty list without taking the lock. Each hit is paired with its

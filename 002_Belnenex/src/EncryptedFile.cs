@@ -16,8 +16,8 @@ public static class EncryptedFile
 {
 
     /// <summary>
-    /// Evaluated once on first write; IsReleaseBuild is always true here, so writes always take the
-    /// encrypted path unless that field changes.
+    /// Evaluated once on first write; only release builds (a release Branch) take the encrypted
+    /// path, others write plaintext.
     /// </summary>
     private static readonly Lazy<bool> EnableEncryption = new(() =>
     {

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
-using static Belnenex.Ow2Stats;
+using static Belnenex.OverwatchStats;
 
 namespace Belnenex
 {

@@ -146,6 +146,10 @@ namespace Belnenex
         /// </summary>
         private static bool IsAdministrator()
         {
+            // WindowsIdentity exists on Windows only; elsewhere the same question is whether this
+            // process is privileged (root).
+            if (!OperatingSystem.IsWindows())
+                return Environment.IsPrivilegedProcess;
             using var identity = WindowsIdentity.GetCurrent();
             return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
         }

@@ -70,6 +70,10 @@ namespace Belnenex
 
         private NamedPipeServerStream CreateSecurePipe()
         {
+            // Pipe ACLs and message mode exist on Windows only; elsewhere the HMAC check stands alone.
+            if (!OperatingSystem.IsWindows())
+                return new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+
             // 1) Restrict who can connect at the pipe ACL layer:
             var pipeSecurity = new PipeSecurity();
             // Allow SYSTEM full control

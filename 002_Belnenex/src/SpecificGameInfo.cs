@@ -14,7 +14,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 
 namespace Belnenex
@@ -1485,7 +1484,7 @@ namespace Belnenex
 
                     item.AudioActiveCount = _rng.Next(0, 5);
                     item.Touched = false;
-                    item.SampleRate = (long)30000;
+                    item.SampleRate = 30000;
                     item.SessionID = _rng.Next(1, 99999);
 
                     list.Add(item);

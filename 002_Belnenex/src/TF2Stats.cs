@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 using Belnenex;
 
 namespace Belnenex

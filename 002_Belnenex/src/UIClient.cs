@@ -402,9 +402,9 @@ namespace Belnenex
                 string gamename = CurrentGame;
                 // If stats for the current game are not sent, the "All Games" stats are sent
                 // instead, so the dashboard always gets one match stats update when possible.
-                if(!SpecificGameInfo.UpdateClientStats(lastappInfoExtendedList, gamename, bAlwaysSendToClient: true))
+                if(!SpecificGameInfo.UpdateClientStats(lastappInfoExtendedList, gamename, bAllMatches: true))
                 {
-                    return SpecificGameInfo.UpdateClientStats(lastappInfoExtendedList, "All Games", bAlwaysSendToClient: true);
+                    return SpecificGameInfo.UpdateClientStats(lastappInfoExtendedList, "All Games", bAllMatches: true);
                 }
                         
                 return true;
@@ -644,9 +644,9 @@ namespace Belnenex
             // update reports nothing sent.
             return
                 SpecificGameInfo.UpdateClientStats(appInfoExtendedList,
-                    game, bAlwaysSendToClient: false) ||
+                    game, bAllMatches: false) ||
                 SpecificGameInfo.UpdateClientStats(appInfoExtendedList,
-                    "All Games", bAlwaysSendToClient: false);
+                    "All Games", bAllMatches: false);
 		}
 
         public static bool UpdateGameStats()
@@ -654,7 +654,7 @@ namespace Belnenex
             bool bRetval = false;
             try
             {
-                SpecificGameInfo.UpdateAllClientStats(null, bAlwaysSendToClient: false);
+                SpecificGameInfo.UpdateAllClientStats(null, bAllMatches: false);
                 bRetval = true;
 
 
@@ -3005,7 +3005,7 @@ namespace Belnenex
             return message;
         }
 
-        public static string LoginUser(string command, string data)
+        public static string LoginUser(string command, string data = null)
         {
             if (string.IsNullOrEmpty(data))
             {

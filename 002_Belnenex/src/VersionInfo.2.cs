@@ -4,7 +4,7 @@ using System.Reflection;
 
 namespace Belnenex
 {
-    public class VersionInfo
+    public partial class VersionInfo
     {
         public string? Version { get; set; }
         public string? Branch { get; set; }

@@ -4,13 +4,12 @@ namespace Belnenex
     /// Static constructor runs once per process, so AppBuild is bumped a single time and the
     /// version strings stay fixed after first use.
     /// </summary>
-    public class VersionInfo
+    public partial class VersionInfo
     {
         public static readonly string VersionNumber;
         public static int AppBuild = 1;
         public static readonly string VersionString;
 
-        public readonly bool IsReleaseBuild = true;
         public readonly bool IsDebugBuild = false;
 
         static VersionInfo()

@@ -140,7 +140,8 @@ namespace Belnenex
 
             _listener = new HttpListener();
             _listener.Prefixes.Add(v4);
-            _listener.Prefixes.Add(v6);
+            if (OperatingSystem.IsWindows()) // other platforms' HttpListener refuses an IPv6 prefix
+                _listener.Prefixes.Add(v6);
 
             _listener.Start();
 
@@ -213,9 +214,11 @@ namespace Belnenex
 
         }
 
-        public bool IsClientConnected(bool bUpdateScoket = true)
+        public static bool IsListening => server?._listener?.IsListening == true;
+
+        public bool IsClientConnected(bool bUpdateSocket = true)
         {
-            if (bUpdateScoket)
+            if (bUpdateSocket)
                 return _connectedClients.Count > 0;
             else
                 return _connectedRequestClients.Count > 0;

@@ -163,7 +163,7 @@ namespace Belnenex
 
                 // === Verify signature ===
                 var skipSignatureVerification = File.Exists(ProcessUtils.GetFullyQualifiedFileName("BypassSignatureCheck.txt", true));
-                if (!skipSignatureVerification && !SignatureVerifier.VerifySignature(downloadedFilePath))
+                if (!skipSignatureVerification && !VerifySignature(downloadedFilePath))
                 {
                     Logger.Log("Upgrade Build: Signature verification failed.");
                     return $"failure: Signature Verification Failed.";

@@ -1,0 +1,4 @@
+// Named by HaloInfiniteStats' using directive; nothing is taken from it.
+namespace GAMEINFO
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Named by upgrade.cs' using directive; nothing is shared through it.
+/// </summary>
+internal static class SharedData
+{
+}
