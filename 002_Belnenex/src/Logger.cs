@@ -53,7 +53,7 @@ namespace Belnenex
         {
             try
             {
-                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Next Level Labs");
+                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Next Level Labs");
                 Directory.CreateDirectory(folder);
                 string path = Path.Combine(folder, string.IsNullOrEmpty(logFile) ? DefaultLogFile : logFile);
                 lock (logLock)

@@ -14,7 +14,9 @@ namespace Belnenex
     /// </summary>
     public class PCLabsMain
     {
-        public const string ServicePortPrefix = "http://127.0.0.1:5004/ws/";
+        // The service library connects to ws://localhost:5004/ws/; HttpListener matches the Host
+        // header, so both loopback names are listened on.
+        public static readonly string[] ServicePortPrefixes = { "http://127.0.0.1:5004/ws/", "http://localhost:5004/ws/" };
 
         private static DataGrabber dataGrabber;
         private static StartUpdater startUpdater;
@@ -33,10 +35,11 @@ namespace Belnenex
             try
             {
                 serviceListener = new HttpListener();
-                serviceListener.Prefixes.Add(ServicePortPrefix);
+                foreach (string prefix in ServicePortPrefixes)
+                    serviceListener.Prefixes.Add(prefix);
                 serviceListener.Start();
                 _ = Task.Run(ServicePortLoop);
-                Logger.Log("Service port started at " + ServicePortPrefix);
+                Logger.Log("Service port started at " + ServicePortPrefixes[0]);
             }
             catch (Exception ex)
             {

@@ -43,7 +43,7 @@ namespace Belnenex
         {
             if (bAppData)
             {
-                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), DataFolderName);
+                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), DataFolderName);
                 Directory.CreateDirectory(folder);
                 return Path.Combine(folder, fileName);
             }
