@@ -21,9 +21,29 @@ public sealed class ProgramHarness : IDisposable
     public Process Process { get; private set; }
     public int Port { get; private set; }
 
+    // The program allows one copy per machine and the service port is fixed, so runs of the
+    // program from any test process on this machine take turns.
+    private readonly FileStream machineLock = TakeMachineLock();
+
     public ProgramHarness()
     {
         Directory.CreateDirectory(DataDir);
+    }
+
+    private static FileStream TakeMachineLock()
+    {
+        var deadline = DateTime.UtcNow.AddMinutes(20);
+        while (true)
+        {
+            try
+            {
+                return new FileStream(Path.Combine(Path.GetTempPath(), "belnenex-tests.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            }
+            catch (IOException) when (DateTime.UtcNow < deadline)
+            {
+                Thread.Sleep(500);
+            }
+        }
     }
 
     private static string FindRoot()
@@ -98,6 +118,7 @@ public sealed class ProgramHarness : IDisposable
         }
         catch { }
         try { Directory.Delete(Home, true); } catch { }
+        machineLock.Dispose();
     }
 }
 
