@@ -130,4 +130,36 @@ public class ProgramTests
         Assert.False(ServiceInterface.SendCommandToService("nosuchrequest", "", out string refused));
         Assert.Equal("failure", refused);
     }
+
+    [Fact]
+    public void NamedPipeRelaysSignedUiMessagesAndRefusesBadSignatures()
+    {
+        using var program = new ProgramHarness();
+        program.Start("/noui");
+        using var update = program.Connect("/ws/update");
+        update.Ask("hello", "", "helloresponse");
+
+        byte[] secret = File.ReadAllBytes(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Harbor Works", "PipeSecret.bin"));
+        using var pipe = new System.IO.Pipes.NamedPipeClientStream(".", "EvneZoPipe", System.IO.Pipes.PipeDirection.InOut);
+        pipe.Connect(10_000);
+        var writer = new StreamWriter(pipe) { AutoFlush = true };
+        var reader = new StreamReader(pipe);
+
+        string Envelope(string payload, byte[] key)
+        {
+            long ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            string nonce = Guid.NewGuid().ToString("N");
+            using var hmac = new System.Security.Cryptography.HMACSHA256(key);
+            string sig = Convert.ToBase64String(hmac.ComputeHash(System.Text.Encoding.UTF8.GetBytes("UIMessage" + payload + ts + nonce)));
+            return Newtonsoft.Json.JsonConvert.SerializeObject(new { Command = "UIMessage", Payload = payload, Timestamp = ts, Nonce = nonce, Signature = sig });
+        }
+
+        writer.WriteLine(Envelope("{\"CommandType\":\"hello\",\"Data\":\"\"}", new byte[32]));
+        Assert.Equal("ERROR: Invalid signature", reader.ReadLine());
+
+        writer.WriteLine(Envelope("{\"CommandType\":\"getwindowsize\",\"Data\":\"\"}", secret));
+        string line;
+        while ((line = reader.ReadLine()) != null && !line.Contains("WindowSize")) { }
+        Assert.Equal("WindowSize", (string)JObject.Parse(line)["CommandType"]);
+    }
 }
