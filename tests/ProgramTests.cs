@@ -121,9 +121,13 @@ public class ProgramTests
     public void ServicePortAnswersTheServiceInterfaceAndRefusesUnknownRequests()
     {
         using var program = new ProgramHarness();
+        // A connect while the program is down fails, and does not stop a later one.
+        Assert.False(ServiceInterface.ConnectToService());
         program.Start("/noui");
 
         Assert.True(ServiceInterface.ConnectToService());
+        Assert.True(ServiceInterface.GetDataFromService("systemmetrics", out string viaGet));
+        Assert.NotNull(JObject.Parse(viaGet)["OSName"]);
         Assert.True(ServiceInterface.SendCommandToService("systemmetrics", "", out string metrics));
         Assert.NotNull(JObject.Parse(metrics)["NumberOfCores"]);
 

@@ -80,9 +80,8 @@ namespace EvneZoService
                 int port = 5004;
                 Uri serverUri = new Uri("ws://localhost:" + port.ToString() + "/ws/");
                 // A ClientWebSocket can be connected only once, so a socket that has been closed
-                // or has failed is not recreated here and reconnecting will throw. That exception
-                // is caught and logged below.
-                if (client == null)
+                // or has failed is replaced by a new one.
+                if (client == null || client.State != WebSocketState.None)
                     client = new ClientWebSocket();
                 client.ConnectAsync(serverUri, CancellationToken.None).GetAwaiter().GetResult();
 
