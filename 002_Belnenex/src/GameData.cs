@@ -24,7 +24,8 @@ namespace Belnenex
 
         /// <summary>
         /// Adds an event to its game's store. The request is a GameData record; a missing time
-        /// stamp becomes now. Returns false when the request holds no game id or no event.
+        /// stamp becomes now. Returns false when the request holds no game id or no event, or a
+        /// game the supported-games catalog does not list.
         /// </summary>
         public static bool StoreGameData(string request)
         {
@@ -35,6 +36,13 @@ namespace Belnenex
                 Logger.Log("StoreGameData: no game id or event in " + request);
                 return false;
             }
+            if (!new SupportedGame().ReadSupportedGames().Exists(x => x.gameid == gameData.GameID))
+            {
+                Logger.Log("StoreGameData: unknown game " + gameData.GameID);
+                return false;
+            }
+            // A malformed event throws here and is logged by the caller instead of being stored.
+            Newtonsoft.Json.Linq.JToken.Parse(gameData.JSONString);
             if (gameData.TimeStamp == DateTime.MinValue)
                 gameData.TimeStamp = DateTime.Now;
             if (string.IsNullOrEmpty(gameData.RecordType))

@@ -45,7 +45,7 @@ namespace Belnenex
             try
             {
                 MergeAllowedFieldsFromDictionaryJson(allowed, GetStatsDictionary(gameID));
-                MergeAllowedFieldsFromDictionaryJson(allowed, GetStatsDictionary("standard"));
+                MergeAllowedFieldsFromDictionaryJson(allowed, GetStatsDictionary("Standard"));
             }
             catch (Exception ex)
             {
