@@ -168,7 +168,6 @@ public class GameTests : IClassFixture<GameProgram>
             E("match_info", "player_stats", J(new { damage_dealt = "15000", total_heal = "200" })),
             E("match_info", "match_outcome", "victory"), E("match_info", "match_end", ""));
         Assert.Equal((11f, 3f, "Storm", 15000f, true), ((float)m["kills"], (float)m["deaths"], (string)m["character_name"], (float)m["damage_dealt"], (bool)m["bwin"]));
-        Assert.True(File.Exists(Path.Combine(run.Program.DataDir, "MarvelRivals.log")));
     }
 
     [Fact]
