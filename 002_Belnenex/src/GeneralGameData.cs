@@ -24,7 +24,7 @@ namespace Belnenex
                     rowstringlist[row++] = new List<string> { game, matches[0].TimeStamp.ToString(matchDateTime), matches.Count.ToString() };
             }
             if (row == 1)
-                rowstringlist[1] = new List<string> { " ", " ", "No Matches Found" };
+                rowstringlist[1] = new List<string> { " ", " ", S("Hdr_NoMatchesFound") };
             return rowstringlist;
         }
 
