@@ -34,6 +34,7 @@ namespace Belnenex
             {
                 apiUrlprefix = apiBetaUrlprefix;
             }
+            apiUrlprefix = SettingFile.Read("CloudServerURL.txt", apiUrlprefix);
 
         }
 

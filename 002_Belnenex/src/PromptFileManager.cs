@@ -15,7 +15,7 @@ namespace Belnenex
         private static readonly VersionInfo versionInfo = new VersionInfo();
         
         private static readonly string PromptCloudBaseUrl =
-            "https://prompts-cdn.example/downloads";
+            SettingFile.Read("PromptCDNURL.txt", "https://prompts-cdn.example/downloads");
 
         /// <summary>
         /// The manifest of managed prompt files. Adding a name here makes it downloadable and makes

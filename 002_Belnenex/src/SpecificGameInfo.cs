@@ -1730,10 +1730,12 @@ namespace Belnenex
 
         private static bool IsAllDigits(string s) => s.All(char.IsDigit);
 
+        private static readonly string SteamAPIURL = SettingFile.Read("SteamAPIURL.txt", "https://api.steampowered.com");
+
         // ResolveVanityURL — returns SteamID64 or null.
         protected static async Task<string> ResolveVanityAsync(HttpClient http, string key, string vanity)
         {
-            string url = $"https://api.steampowered.com/ISteamUser/ResolveVanityURL/v0001/"
+            string url = $"{SteamAPIURL}/ISteamUser/ResolveVanityURL/v0001/"
                          + $"?key={Uri.EscapeDataString(key)}"
                          + $"&vanityurl={Uri.EscapeDataString(vanity)}";
 
@@ -1748,7 +1750,7 @@ namespace Belnenex
         // GetPlayerSummaries → persona card.
         protected static async Task<PlayerSummary> GetPlayerSummaryAsync(HttpClient http, string key, string GameID, string steamId64)
         {
-            string url = $"https://api.steampowered.com/ISteamUser/GetPlayerSummaries/v0002/"
+            string url = $"{SteamAPIURL}/ISteamUser/GetPlayerSummaries/v0002/"
                          + $"?key={Uri.EscapeDataString(key)}"
                          + $"&steamids={Uri.EscapeDataString(steamId64)}";
 
@@ -1760,7 +1762,7 @@ namespace Belnenex
         // -1 when the GameID is not a numeric app id.
         protected static async Task<int?> GetPlaytimeMinutesAsync(HttpClient http, string key, string GameID, string steamId64)
         {
-            string url = $"https://api.steampowered.com/IPlayerService/GetOwnedGames/v0001/"
+            string url = $"{SteamAPIURL}/IPlayerService/GetOwnedGames/v0001/"
                          + $"?key={Uri.EscapeDataString(key)}"
                          + $"&steamid={Uri.EscapeDataString(steamId64)}"
                          + $"&include_appinfo=0"
@@ -1780,7 +1782,7 @@ namespace Belnenex
         // Stats and unlocked achievements for a game.
         protected static async Task<UserStatsForGameResponse> GetUserStatsForSteamAsync(HttpClient http, string key, string GameID, string steamId64)
         {
-            string url = $"https://api.steampowered.com/ISteamUserStats/GetUserStatsForGame/v0002/"
+            string url = $"{SteamAPIURL}/ISteamUserStats/GetUserStatsForGame/v0002/"
                          + $"?appid={GameID}"
                          + $"&key={Uri.EscapeDataString(key)}"
                          + $"&steamid={Uri.EscapeDataString(steamId64)}";

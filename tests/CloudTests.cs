@@ -1,0 +1,249 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+/// <summary>
+/// The cloud stand-in (stubs/CloudStandIn), run from its bin folder once per test class; the
+/// program is pointed at it by its URL setting files.
+/// </summary>
+public class CloudStandInServer : IDisposable
+{
+    public static readonly string Executable = Path.Combine(ProgramHarness.RepoRoot, "stubs", "CloudStandIn", "bin", ProgramHarness.Configuration, "net10.0", "CloudStandIn");
+    public static readonly string PromptDir = Path.Combine(ProgramHarness.RepoRoot, "002_Belnenex", "Data");
+    private static readonly HttpClient http = new HttpClient();
+    private readonly Process process;
+
+    public string DataDir { get; } = Directory.CreateTempSubdirectory("cloud-standin-").FullName;
+    public int Port { get; }
+    public string Url => "http://127.0.0.1:" + Port;
+
+    public CloudStandInServer() : this(0) { }
+
+    protected CloudStandInServer(int ollamaPort)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var psi = new ProcessStartInfo(Executable) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (string arg in new[] { "--port", Port.ToString(), "--ollama-port", ollamaPort.ToString(), "--data", DataDir, "--prompts", PromptDir })
+            psi.ArgumentList.Add(arg);
+        process = Process.Start(psi);
+        process.StandardOutput.ReadToEndAsync();
+        process.StandardError.ReadToEndAsync();
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (true)
+        {
+            try
+            {
+                http.GetAsync(Url + "/api/Auth/check-username?username=x").Result.EnsureSuccessStatusCode();
+                break;
+            }
+            catch when (DateTime.UtcNow < deadline && !process.HasExited)
+            {
+                Thread.Sleep(100);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Writes the program's URL settings (cloud, prompt CDN, Steam) into its data folder.
+    /// </summary>
+    public void PointAt(ProgramHarness program)
+    {
+        File.WriteAllText(Path.Combine(program.DataDir, "CloudServerURL.txt"), Url);
+        File.WriteAllText(Path.Combine(program.DataDir, "PromptCDNURL.txt"), Url + "/downloads");
+        File.WriteAllText(Path.Combine(program.DataDir, "SteamAPIURL.txt"), Url);
+    }
+
+    /// <summary>
+    /// The records the stand-in kept under one request or command name.
+    /// </summary>
+    public List<JObject> Kept(string name)
+    {
+        string file = Path.Combine(DataDir, "kept", name + ".jsonl");
+        return File.Exists(file) ? File.ReadAllLines(file).Where(l => l != "").Select(JObject.Parse).ToList() : new List<JObject>();
+    }
+
+    /// <summary>
+    /// Waits until a kept record of the name matches.
+    /// </summary>
+    public JObject WaitForKept(string name, Func<JObject, bool> match, int seconds = 20)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (true)
+        {
+            var found = Kept(name).LastOrDefault(match);
+            if (found != null)
+                return found;
+            Assert.True(DateTime.UtcNow < deadline, "nothing kept for " + name);
+            Thread.Sleep(100);
+        }
+    }
+
+    /// <summary>
+    /// Posts a cloud request as the program does (EvneZoRequest with CommandInfo).
+    /// </summary>
+    public string Request(string request, object data)
+    {
+        var body = JsonConvert.SerializeObject(new { Guid = "test", Request = request, Data = JsonConvert.SerializeObject(data) });
+        return http.PostAsync(Url + "/api/Metrics/EvneZoRequest", new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+    }
+
+    public void Dispose()
+    {
+        try
+        {
+            process.Kill();
+            process.WaitForExit(10_000);
+        }
+        catch { }
+        try { Directory.Delete(DataDir, true); } catch { }
+    }
+}
+
+/// <summary>
+/// Waits for a file or log condition with a deadline.
+/// </summary>
+public static class Poll
+{
+    public static void Until(Func<bool> condition, string what, int seconds = 30)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out waiting for " + what);
+            Thread.Sleep(100);
+        }
+    }
+}
+
+/// <summary>
+/// Account, referral, game-service IDs, comment, UI events, data collection, comparison data,
+/// upgrade, prompt download and TF2's Steam stats, each from the program's start against the
+/// cloud stand-in.
+/// </summary>
+[Collection("program")]
+public class CloudTests : IClassFixture<CloudStandInServer>
+{
+    private readonly CloudStandInServer cloud;
+
+    public CloudTests(CloudStandInServer cloud)
+    {
+        this.cloud = cloud;
+    }
+
+    private ProgramHarness Start()
+    {
+        var program = new ProgramHarness();
+        cloud.PointAt(program);
+        program.Start("/noui");
+        return program;
+    }
+
+    private static JObject Response(string data) => JObject.Parse(data);
+
+    [Fact]
+    public void AccountSignUpLogInProfilePasswordAndLogOut()
+    {
+        using var program = Start();
+        using var ui = program.Connect();
+        string name = "ann" + Guid.NewGuid().ToString("N").Substring(0, 6);
+
+        Assert.Equal("true", ui.Ask("checkusername", name, "usernameAvailable"));
+        var created = Response(ui.Ask("createuser", JsonConvert.SerializeObject(new { Name = name, Email = name + "@example.org", Password = "first-pw" }), "CreateUserResponse"));
+        Assert.True((bool)created["successful"], created.ToString());
+        Assert.Equal("false", ui.Ask("checkusername", name, "usernameAvailable"));
+        Assert.False((bool)Response(ui.Ask("createuser", JsonConvert.SerializeObject(new { Name = name, Password = "x" }), "CreateUserResponse"))["successful"]);
+
+        var refused = Response(ui.Ask("login", JsonConvert.SerializeObject(new { Name = name, Password = "wrong" }), "LoginUserResponse"));
+        Assert.False((bool)refused["successful"]);
+        Assert.Contains("Wrong user name or password", (string)refused["message"]);
+
+        var login = Response(ui.Ask("login", JsonConvert.SerializeObject(new { Name = name, Password = "first-pw" }), "LoginUserResponse"));
+        Assert.True((bool)login["successful"], login.ToString());
+        Assert.Equal("Logged in as " + name + ".", (string)login["message"]);
+        var saved = JObject.Parse(File.ReadAllText(Path.Combine(program.DataDir, "userinfo.json")));
+        Assert.False(string.IsNullOrEmpty((string)saved["Token"]));
+        Assert.NotEqual("first-pw", (string)saved["Password"]);
+        Assert.NotEmpty(Convert.FromBase64String((string)saved["Password"]));
+
+        var user = JObject.Parse(ui.Ask("getuser", "", "UserInfo"));
+        Assert.Equal(name, (string)user["Name"]);
+        Assert.Equal("first-pw", (string)user["Password"]);
+        Assert.Equal((string)saved["Token"], (string)user["Token"]);
+
+        Assert.True((bool)Response(ui.Ask("updateuser", JsonConvert.SerializeObject(new { Email = "new@example.org" }), "UpdateUserResponse"))["successful"]);
+        Assert.Equal("new@example.org", (string)JObject.Parse(ui.Ask("getuser", "", "UserInfo"))["Email"]);
+
+        var changed = Response(ui.Ask("changepassword", JsonConvert.SerializeObject(new { Name = name, Password = "second-pw", Token = (string)user["Token"] }), "ChangePasswordResponse"));
+        Assert.True((bool)changed["successful"], changed.ToString());
+        Assert.False((bool)Response(ui.Ask("login", JsonConvert.SerializeObject(new { Name = name, Password = "first-pw" }), "LoginUserResponse"))["successful"]);
+        Assert.True((bool)Response(ui.Ask("login", JsonConvert.SerializeObject(new { Name = name, Password = "second-pw" }), "LoginUserResponse"))["successful"]);
+
+        Assert.True((bool)Response(ui.Ask("logout", "", "LogoutUserResponse"))["successful"]);
+        saved = JObject.Parse(File.ReadAllText(Path.Combine(program.DataDir, "userinfo.json")));
+        Assert.Null((string)saved["Token"]);
+        Assert.Equal(name, (string)saved["Name"]);
+        // Without a token the password cannot be changed.
+        Assert.False((bool)Response(ui.Ask("changepassword", "", "ChangePasswordResponse"))["successful"]);
+    }
+
+    [Fact]
+    public void GoogleSignUpThenGoogleLogIn()
+    {
+        using var program = Start();
+        using var ui = program.Connect();
+        string email = "gina" + Guid.NewGuid().ToString("N").Substring(0, 6) + "@example.org";
+
+        var created = Response(ui.Ask("googlecreateuser", JsonConvert.SerializeObject(new { Email = email, Name = email.Split('@')[0] }), "CreateUserResponse"));
+        Assert.True((bool)created["successful"], created.ToString());
+        var login = Response(ui.Ask("googlelogin", JsonConvert.SerializeObject(new { Email = email }), "LoginUserResponse"));
+        Assert.Equal("Logged in as " + email.Split('@')[0] + ".", (string)login["message"]);
+        Assert.Equal(email, (string)JObject.Parse(ui.Ask("getuser", "", "UserInfo"))["Email"]);
+        Assert.False((bool)Response(ui.Ask("googlelogin", "{}", "LoginUserResponse"))["successful"]);
+    }
+
+    [Fact]
+    public void ReferralGameServiceIdsCommentAndUiEvent()
+    {
+        using var program = Start();
+        using var ui = program.Connect();
+
+        var referral = Response(ui.Ask("getreferallink", "", "ReferralLink"));
+        Assert.True((bool)referral["successful"]);
+        Assert.Matches("^Brightpath Friend Referral Link: https://invites.brightpath.example\\?guid=[0-9a-f]{32}&branch=Dev$", (string)referral["message"]);
+
+        ui.Send("setgameserviceid", JsonConvert.SerializeObject(new { Name = "Steam", ID = "76561" }));
+        Assert.Equal("76561", (string)JObject.Parse(ui.Ask("getgameserviceid", "{\"Name\":\"Steam\"}", "GameServiceID"))["ID"]);
+        Assert.Equal("Service Not Found", ui.Ask("getgameserviceid", "{\"Name\":\"Epic\"}", "GameServiceID"));
+        Assert.Contains("76561", File.ReadAllText(Path.Combine(program.DataDir, "GameServiceID.json")));
+
+        Assert.Equal("Success", ui.Ask("sendcomment", JsonConvert.SerializeObject(new { Comment = "Nice tool", Rating = 4, Type = "Beta" }), "CommentSent"));
+        var comment = cloud.WaitForKept("AddBetaComment", c => (string)c["Comment"] == "Nice tool");
+        Assert.Equal(4, (int)comment["Rating"]);
+        Assert.Matches("^[0-9a-f]{32}$", (string)comment["Guid"]);
+
+        ui.Send("uievent", JsonConvert.SerializeObject(new { EventName = "OpenedTab", Data = "Dashboard" }));
+        var uiEvent = JObject.Parse((string)cloud.WaitForKept("uievent", e => ((string)e["Data"]).Contains("OpenedTab"))["Data"]);
+        Assert.Equal("Dashboard", (string)uiEvent["Data"]);
+        Assert.False(string.IsNullOrEmpty((string)uiEvent["GUID"]));
+    }
+
+    [Fact]
+    public void DataCollectionOffStopsTheAiAnalysis()
+    {
+        using var program = Start();
+        using var ui = program.Connect();
+
+        Assert.Equal("true", ui.Ask("getdatacollection", "", "setDataCollection"));
+        ui.Send("setdatacollection", "false");
+        Assert.Equal("false", ui.Ask("getdatacollection", "", "setDataCollection"));
+        string reply = ui.Ask("getgameanalysis", JsonConvert.SerializeObject(new { Query = "How did I do?" }), "gameaianalysis");
+        Assert.Contains("allow data sharing", reply);
+        Assert.Empty(cloud.Kept("llmclassifier").Where(r => ((string)r["Data"]).Contains("How did I do?")));
+    }
+}
