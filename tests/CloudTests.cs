@@ -246,4 +246,95 @@ public class CloudTests : IClassFixture<CloudStandInServer>
         Assert.Contains("allow data sharing", reply);
         Assert.Empty(cloud.Kept("llmclassifier").Where(r => ((string)r["Data"]).Contains("How did I do?")));
     }
+
+    [Fact]
+    public void StartTakesComparisonDataFromTheCloudAndSkipsPromptDownloadOffTheReleaseBranch()
+    {
+        // What other players' programs sent before: match system records and Valorant matches.
+        cloud.Request("MatchSystemInfo", new { Name = "Valorant", AverageFPS = "100.0", AverageCPU = "40.0 %", AverageGPU = "70.0 %", AverageLatency = "20.0", AverageSignalStrength = "90.0 %", AverageMemoryUsed = "30.0 %", Duration = 600 });
+        cloud.Request("MatchSystemInfo", new { Name = "Valorant", AverageFPS = "140.0", AverageCPU = "60.0 %", AverageGPU = "90.0 %", AverageLatency = "40.0", AverageSignalStrength = "70.0 %", AverageMemoryUsed = "50.0 %", Duration = 1200 });
+        cloud.Request("matchdata", new { GameID = "21640", RecordType = "MatchData", JSONString = "{\"kills\":10,\"deaths\":4}" });
+        cloud.Request("matchdata", new { GameID = "21640", RecordType = "MatchData", JSONString = "{\"kills\":20,\"deaths\":8}" });
+
+        using var program = Start();
+        string compFile = Path.Combine(program.DataDir, "CompGameMetrics.json");
+        Poll.Until(() => File.Exists(compFile), "CompGameMetrics.json");
+        var comp = JArray.Parse(File.ReadAllText(compFile));
+        var valorant = comp.Single(g => (string)g["GameName"] == "Valorant");
+        Assert.Equal(120, (int)valorant["FPS"]);
+        Assert.Equal(50.0, (double)valorant["CPU"]);
+        Assert.Equal(900, (int)valorant["AllGamesTime"]);
+        Assert.Equal("All Games", (string)comp.Last["GameName"]);
+
+        // Per game, when its stats handler first loads: the dashboard's game selection.
+        using var ui = program.Connect();
+        ui.Send("setcurrentgame", "Valorant");
+        string matchFile = Path.Combine(program.DataDir, "compmatchdata.json");
+        Poll.Until(() => File.Exists(matchFile), "compmatchdata.json");
+        var perGame = JArray.Parse(File.ReadAllText(matchFile)).Single(g => (string)g["GameID"] == "21640");
+        var averages = JObject.Parse((string)perGame["JSONString"]);
+        Assert.Equal(15.0, (double)averages["kills"]);
+        Assert.Equal(6.0, (double)averages["deaths"]);
+
+        Poll.Until(() => program.LogText.Contains("skipping cloud prompt download because this is not a release build. Branch=Dev"), "the prompt download decision");
+        Assert.False(File.Exists(Path.Combine(program.DataDir, "ClassifierSystemPrompt_B.txt")));
+    }
+
+    [Fact]
+    public void UpgradeStatusFollowsTheBuildDateAndUnsignedInstallersAreRefused()
+    {
+        using var program = Start();
+        using var ui = program.Connect();
+        File.WriteAllText(Path.Combine(cloud.DataDir, "setup.bin"), "not a signed installer");
+
+        File.WriteAllText(Path.Combine(cloud.DataDir, "upgrade.json"), "{\"Version\":\"05/01/2026 10:00\",\"File\":\"setup.bin\"}");
+        Assert.Equal("False", ui.Ask("getupgradestatus", "", "UpgradeAvailable"));
+        File.WriteAllText(Path.Combine(cloud.DataDir, "upgrade.json"), "{\"Version\":\"06/01/2026 10:00\",\"File\":\"setup.bin\"}");
+        Assert.Equal("True", ui.Ask("getupgradestatus", "", "UpgradeAvailable"));
+
+        Assert.Equal("failure: Signature Verification Failed.", ui.Ask("upgradebuild", "", "UpgradeBuild"));
+        Assert.Contains("Upgrade downloaded successfully (22 bytes).", program.LogText);
+
+        File.WriteAllText(Path.Combine(program.DataDir, "BypassSignatureCheck.txt"), "");
+        ui.Send("upgradebuild");
+        Assert.Equal("", ui.Receive("UpgradeDownloadComplete"));
+        Assert.Equal("success", ui.Receive("UpgradeBuild"));
+        Assert.Contains("Bypassing signature verification", program.LogText);
+    }
+
+    [Fact]
+    public void TeamFortress2SteamStatsBecomeAMatch()
+    {
+        using var program = new ProgramHarness();
+        cloud.PointAt(program);
+        File.WriteAllText(Path.Combine(program.DataDir, "SteamID.txt"), "76561190000000440");
+        File.WriteAllText(Path.Combine(program.DataDir, "SteamAPIKey.txt"), "test-key");
+        // The totals seen last time, and Steam's totals now: 10 minutes of Scout with 5 kills more.
+        File.WriteAllText(Path.Combine(program.DataDir, "TFT2LastStats.json"), JsonConvert.SerializeObject(new Dictionary<string, object>
+        {
+            ["Scout"] = new { name = "Scout", character_type = "Scout", kills = 20, assists = 2, damage_dealt = 3000, duration = 1200 },
+            ["Soldier"] = new { name = "Soldier", character_type = "Soldier", kills = 3, duration = 100 },
+        }));
+        Directory.CreateDirectory(Path.Combine(cloud.DataDir, "steam"));
+        File.WriteAllText(Path.Combine(cloud.DataDir, "steam", "76561190000000440_440.json"), JsonConvert.SerializeObject(new Dictionary<string, object>
+        {
+            ["Scout.accum.iNumberOfKills"] = 25, ["Scout.accum.iKillAssists"] = 2, ["Scout.accum.iDamageDealt"] = 4000, ["Scout.accum.iPlayTime"] = 1800,
+            ["Soldier.accum.iNumberOfKills"] = 3, ["Soldier.accum.iPlayTime"] = 100, ["Scout.max.iNumberOfKills"] = 9,
+        }));
+        program.Start("/noui");
+        using var ui = program.Connect();
+        // Selecting the game loads its handler, which reads Steam, diffs the totals and keeps the match.
+        ui.Send("setcurrentgame", "Team Fortress 2");
+        ui.Send("getmatchinfo", "");
+        string matches = Path.Combine(program.DataDir, "440matches.json");
+        Poll.Until(() => File.Exists(matches), "440matches.json");
+        var match = JArray.Parse(File.ReadAllText(matches)).Single();
+        Assert.Equal("Scout", (string)match["character_type"]);
+        Assert.Equal(5.0, (double)match["kills"]);
+        Assert.Equal(1000.0, (double)match["damage_dealt"]);
+        Assert.Equal(600.0, (double)match["duration"]);
+        // The new totals are the baseline now, and the match went to the cloud.
+        Assert.Equal(25.0, (double)JObject.Parse(File.ReadAllText(Path.Combine(program.DataDir, "TFT2LastStats.json")))["Scout"]["kills"]);
+        cloud.WaitForKept("matchdata", r => ((string)r["Data"]).Contains("\"GameID\":\"440\""));
+    }
 }
