@@ -8,6 +8,7 @@
 //  - the Steam Web API's GetUserStatsForGame: stats kept in DATA/steam/STEAMID_APPID.json.
 // Written from the program's own calls. Usage:
 //   CloudStandIn --port 5080 [--ollama-port 11434|0] [--data DIR] [--prompts DIR]
+// A model's thinking time can be set in DATA/ai-delay-ms.txt (milliseconds before an answer).
 using System.Globalization;
 using System.Net;
 using System.Text;
@@ -51,6 +52,8 @@ static class CloudStandIn
     {
         var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{p}/");
+        // The program names Ollama as localhost, and HttpListener matches the Host header.
+        listener.Prefixes.Add($"http://localhost:{p}/");
         listener.Start();
         return listener;
     }
@@ -424,6 +427,9 @@ static class CloudStandIn
     // figures of its tables, within the word limit the prompt sets ("no more than N words").
     static string Answer(string prompt)
     {
+        string delay = Path.Combine(dataDir, "ai-delay-ms.txt");
+        if (File.Exists(delay))
+            Thread.Sleep(int.Parse(File.ReadAllText(delay).Trim()));
         string question = Question(prompt);
         var headings = prompt.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("#")).Select(l => l.TrimStart('#').Trim()).Where(h => h != "").Distinct().ToList();
         int tableRows = prompt.Split('\n').Count(l => l.TrimStart().StartsWith("|") && !l.Contains("---"));
