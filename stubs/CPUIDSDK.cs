@@ -1,6 +1,8 @@
 // Stand-in for the CPUID system-information SDK's C# wrapper (the native cpuidsdk DLL is not
 // available here). It answers the wrapper's calls from the sensors Linux exposes: each
-// /sys/class/hwmon device (temperatures, fans, voltages, power) and the CPU's cpufreq clocks.
+// /sys/class/hwmon device (temperatures, fans, voltages, power), the /sys/class/thermal zones no
+// hwmon device already reports, and the CPU's core clocks (cpufreq, else /proc/cpuinfo).
+// Device classes are those CPUIDRTInfo groups by: 4 CPU, 16 HDD, 32 GPU, 1024 Mainboard.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,9 +16,9 @@ namespace Belnenex
 
         private const int SENSOR_CLASS_VOLTAGE = 0x1000, SENSOR_CLASS_TEMPERATURE = 0x2000, SENSOR_CLASS_FAN = 0x3000,
             SENSOR_CLASS_POWER = 0x5000, SENSOR_CLASS_CLOCK_SPEED = 0xF000;
-        private const int CLASS_DEVICE_PROCESSOR = 0x4, CLASS_DEVICE_MAINBOARD = 0x1;
+        private const int CLASS_DEVICE_PROCESSOR = 4, CLASS_DEVICE_DRIVE = 16, CLASS_DEVICE_DISPLAY_ADAPTER = 32, CLASS_DEVICE_MAINBOARD = 1024;
 
-        private class Sensor { public string Name; public string Path; public float Scale; public float Max = -MAX_FLOAT; }
+        private class Sensor { public string Name; public string Path; public int Line = -1; public float Scale; public float Max = -MAX_FLOAT; }
         private class Device { public string Name; public int Class; public Dictionary<int, List<Sensor>> Sensors = new(); }
 
         private List<Device> devices = new();
@@ -42,7 +44,7 @@ namespace Belnenex
                 foreach (string dir in Directory.GetDirectories("/sys/class/hwmon").OrderBy(d => d))
                 {
                     string name = ReadText(Path.Combine(dir, "name")) ?? Path.GetFileName(dir);
-                    var device = new Device { Name = name, Class = name.Contains("coretemp") || name.Contains("k10temp") ? CLASS_DEVICE_PROCESSOR : CLASS_DEVICE_MAINBOARD };
+                    var device = new Device { Name = name, Class = DeviceClass(name) };
                     AddSensors(device, dir, "temp", SENSOR_CLASS_TEMPERATURE, 1000f);
                     AddSensors(device, dir, "fan", SENSOR_CLASS_FAN, 1f);
                     AddSensors(device, dir, "in", SENSOR_CLASS_VOLTAGE, 1000f);
@@ -50,6 +52,19 @@ namespace Belnenex
                     if (device.Sensors.Count > 0)
                         found.Add(device);
                 }
+            }
+            const string thermal = "/sys/class/thermal";
+            if (Directory.Exists(thermal))
+            {
+                var zones = new Device { Name = "Thermal zones", Class = CLASS_DEVICE_MAINBOARD };
+                foreach (string zone in Directory.GetDirectories(thermal, "thermal_zone*").OrderBy(d => d))
+                {
+                    string type = ReadText(Path.Combine(zone, "type")) ?? Path.GetFileName(zone);
+                    if (found.All(d => d.Name != type))
+                        Add(zones, SENSOR_CLASS_TEMPERATURE, new Sensor { Name = type, Path = Path.Combine(zone, "temp"), Scale = 1000f });
+                }
+                if (zones.Sensors.Count > 0)
+                    found.Add(zones);
             }
             var cpu = new Device { Name = "CPU", Class = CLASS_DEVICE_PROCESSOR };
             const string cpus = "/sys/devices/system/cpu";
@@ -62,13 +77,31 @@ namespace Belnenex
                         Add(cpu, SENSOR_CLASS_CLOCK_SPEED, new Sensor { Name = "Core #" + Path.GetFileName(dir).Substring(3), Path = freq, Scale = 1000f });
                 }
             }
+            // Without cpufreq, the kernel's "cpu MHz" of each processor in /proc/cpuinfo.
+            if (cpu.Sensors.Count == 0 && File.Exists("/proc/cpuinfo"))
+            {
+                int core = 0;
+                foreach (string line in File.ReadLines("/proc/cpuinfo").Where(l => l.StartsWith("cpu MHz")))
+                    Add(cpu, SENSOR_CLASS_CLOCK_SPEED, new Sensor { Name = "Core #" + core, Path = "/proc/cpuinfo", Line = core++, Scale = 1f });
+            }
             if (cpu.Sensors.Count > 0)
                 found.Add(cpu);
             // Keep the highest reading seen for sensors that were already known.
             foreach (var device in found)
                 foreach (var sensor in device.Sensors.Values.SelectMany(s => s))
-                    sensor.Max = devices.SelectMany(d => d.Sensors.Values.SelectMany(s => s)).FirstOrDefault(s => s.Path == sensor.Path)?.Max ?? -MAX_FLOAT;
+                    sensor.Max = devices.SelectMany(d => d.Sensors.Values.SelectMany(s => s)).FirstOrDefault(s => s.Path == sensor.Path && s.Line == sensor.Line)?.Max ?? -MAX_FLOAT;
             devices = found;
+        }
+
+        private static int DeviceClass(string hwmonName)
+        {
+            if (hwmonName.Contains("coretemp") || hwmonName.Contains("k10temp") || hwmonName.Contains("zenpower"))
+                return CLASS_DEVICE_PROCESSOR;
+            if (hwmonName.Contains("amdgpu") || hwmonName.Contains("nouveau") || hwmonName.Contains("radeon") || hwmonName.Contains("i915"))
+                return CLASS_DEVICE_DISPLAY_ADAPTER;
+            if (hwmonName.Contains("nvme") || hwmonName.Contains("drivetemp"))
+                return CLASS_DEVICE_DRIVE;
+            return CLASS_DEVICE_MAINBOARD;
         }
 
         private static void AddSensors(Device device, string dir, string prefix, int sensorClass, float scale)
@@ -115,7 +148,8 @@ namespace Belnenex
             if (device < 0 || device >= devices.Count || !devices[device].Sensors.TryGetValue(sensorClass, out var list) || sensor < 0 || sensor >= list.Count)
                 return false;
             Sensor s = list[sensor];
-            if (!float.TryParse(ReadText(s.Path), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float reading))
+            string text = s.Line < 0 ? ReadText(s.Path) : File.ReadLines(s.Path).Where(l => l.StartsWith("cpu MHz")).ElementAtOrDefault(s.Line)?.Split(':')[1].Trim();
+            if (!float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float reading))
                 return false;
             id = sensorClass + sensor;
             name = s.Name;

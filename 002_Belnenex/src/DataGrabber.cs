@@ -2464,8 +2464,8 @@ namespace Belnenex
                 objKeySystemMetrics.GUID = sysGUID.ToString("N");
                 objKeySystemMetrics.Region = "World";
                 var currentCulture = System.Globalization.CultureInfo.CurrentCulture;
-                var region = new System.Globalization.RegionInfo(currentCulture.Name);
-                if (region.DisplayName != null)
+                // The invariant culture (a host with no locale set) has no region: "World" stays.
+                if (currentCulture.Name != "" && new System.Globalization.RegionInfo(currentCulture.Name).DisplayName != null)
                 {
                     objKeySystemMetrics.Region = "N. America";
                 }
@@ -2750,9 +2750,9 @@ namespace Belnenex
         {
             try
             {
-                // Only drive C is measured. Sizes are shown in whole GB, truncated, e.g.
-                // 512,110,190,592 bytes shows as 476 GB.
-                DriveInfo d = new DriveInfo("C");
+                // Only the system drive (C, or / where there are no drive letters) is measured.
+                // Sizes are shown in whole GB, truncated, e.g. 512,110,190,592 bytes shows as 476 GB.
+                DriveInfo d = new DriveInfo(OperatingSystem.IsWindows() ? "C" : "/");
                 capacity = d.TotalSize;
                 disktype = d.DriveType.ToString();
             freespace = d.AvailableFreeSpace;

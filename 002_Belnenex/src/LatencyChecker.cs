@@ -164,7 +164,8 @@ namespace Belnenex
 
         /// <summary>
         /// Returns the first successful round-trip time from the two hosts in order, or -1 if both
-        /// fail within 1000 ms each.
+        /// fail within 1000 ms each or cannot be reached at all (a host name that does not
+        /// resolve). The setting PingHost.txt in the data folder replaces both hosts.
         /// </summary>
         public static int GetInternetLatency()
         {
@@ -172,16 +173,32 @@ namespace Belnenex
             int timeout = 1000;
 
             // Try Google first
-            PingReply reply = ping.Send("google.com", timeout);
-            if (reply.Status == IPStatus.Success)
+            PingReply reply = Send(ping, SettingFile.Read("PingHost.txt", "google.com"), timeout);
+            if (reply?.Status == IPStatus.Success)
                 return (int)reply.RoundtripTime;
 
             // Fall back to Baidu
-            reply = ping.Send("baidu.com", timeout);
-            if (reply.Status == IPStatus.Success)
+            reply = Send(ping, SettingFile.Read("PingHost.txt", "baidu.com"), timeout);
+            if (reply?.Status == IPStatus.Success)
                 return (int)reply.RoundtripTime;
 
             return -1;
+        }
+
+        /// <summary>
+        /// Null when the host cannot be reached at all (its name does not resolve).
+        /// </summary>
+        private static PingReply Send(Ping ping, string host, int timeout)
+        {
+            try
+            {
+                return ping.Send(host, timeout);
+            }
+            catch (PingException ex)
+            {
+                Logger.Log("GetInternetLatency: " + host + ": " + ex.InnerException?.Message);
+                return null;
+            }
         }
 
         /// <summary>

@@ -27,15 +27,11 @@ namespace System.Diagnostics
             InstanceName = instanceName;
             switch (categoryName + "|" + counterName)
             {
+                // As on Windows, an instance is looked for only when the counter is read.
                 case "Processor Information|% Processor Utility":
-                    ReadCpuTimes(out lastBusy, out lastTotal);
-                    break;
                 case "Memory|Available MBytes":
                 case "GPU Engine|Utilization Percentage":
-                    break;
                 case "Process|Working Set":
-                    if (Process.GetProcessesByName(instanceName).Length == 0)
-                        throw new InvalidOperationException($"Instance '{instanceName}' does not exist in the specified Category.");
                     break;
                 default:
                     throw new InvalidOperationException($"Counter '{counterName}' in category '{categoryName}' does not exist.");
@@ -53,7 +49,7 @@ namespace System.Diagnostics
             {
                 case "Processor Information":
                     ReadCpuTimes(out ulong busy, out ulong total);
-                    float percent = total > lastTotal ? 100f * (busy - lastBusy) / (total - lastTotal) : 0f;
+                    float percent = lastTotal > 0 && total > lastTotal ? 100f * (busy - lastBusy) / (total - lastTotal) : 0f;
                     lastBusy = busy;
                     lastTotal = total;
                     return percent;
