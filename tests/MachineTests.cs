@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.Net.WebSockets;
+using System.Text;
 using EvneZoService;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 /// <summary>
@@ -29,9 +32,16 @@ public class MachineTests
         Assert.Equal(prettyName, (string)sysMet["OSName"]);
         Assert.Equal(new DriveInfo("/").TotalSize / 1024 / 1024 / 1024 + " GB", (string)sysMet["DiskSize"]);
 
-        Assert.True(ServiceInterface.ConnectToService());
-        Assert.True(ServiceInterface.SendCommandToService("systemmetrics", "", out string metrics));
-        Assert.Equal(CpuInfo("model name"), (string)JObject.Parse(metrics)["ProcessorName"]);
+        // systemmetrics on the service port, sent as ServiceInterface sends it (its one connection
+        // per process belongs to ProgramTests).
+        using var service = new ClientWebSocket();
+        service.ConnectAsync(new Uri("ws://127.0.0.1:5004/ws/"), CancellationToken.None).Wait(10_000);
+        string request = JsonConvert.SerializeObject(new ServiceRequest("systemmetrics", "", 1, true));
+        service.SendAsync(Encoding.UTF8.GetBytes(request), WebSocketMessageType.Text, true, CancellationToken.None).Wait(10_000);
+        var buffer = new byte[1 << 20];
+        var received = service.ReceiveAsync(buffer, CancellationToken.None).Result;
+        var reply = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, received.Count));
+        Assert.Equal(CpuInfo("model name"), (string)JObject.Parse((string)reply["responseData"])["ProcessorName"]);
 
         // The first sampling pass ran to its end although neither ping could resolve its host.
         Assert.Contains("GetInternetLatency: no..such..host", program.LogText);
