@@ -53,7 +53,6 @@ public class MachineTests
     public void AKnownGameIsDetectedItsFramesAreCountedAndItsRecordIsClosedAndKeptWhenItEnds()
     {
         using var program = new ProgramHarness();
-        File.WriteAllText(Path.Combine(program.DataDir, "PingHost.txt"), "127.0.0.1");
         // The game: a shell under Valorant's process name that presents about 60 frames a second
         // to the PresentMon stand-in.
         string game = Path.Combine(program.Home, "VALORANT-Win64-Shipping");
@@ -74,6 +73,7 @@ public class MachineTests
             using var ui = program.Connect();
             ui.Send("getgames");
             Assert.Contains("Valorant", ui.Receive("updateGameList"));
+            Assert.Contains("FPS", ui.Receive("updateMetrics"));
 
             // The game ends a few seconds before the next pass (30 s after the first one).
             while (DateTime.UtcNow < started.AddSeconds(24))
@@ -103,7 +103,6 @@ public class MachineTests
     public void TheRealTimeTabReceivesThisMachinesSensors()
     {
         using var program = new ProgramHarness();
-        File.WriteAllText(Path.Combine(program.DataDir, "PingHost.txt"), "127.0.0.1");
         program.Start("/noui");
         using var ui = program.Connect();
         Assert.Equal("UpdateSocket", ui.Ask("hello", "", "helloresponse"));

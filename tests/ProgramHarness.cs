@@ -28,6 +28,8 @@ public sealed class ProgramHarness : IDisposable
     public ProgramHarness()
     {
         Directory.CreateDirectory(DataDir);
+        // The latency ping goes to this machine, not to the hosts the program names.
+        File.WriteAllText(Path.Combine(DataDir, "PingHost.txt"), "127.0.0.1");
     }
 
     private static FileStream TakeMachineLock()

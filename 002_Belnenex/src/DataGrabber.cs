@@ -984,8 +984,10 @@ namespace Belnenex
             {
                 Logger.Log("SerializeCloudCompData Error: " + ex.Message);
                 // Any failure falls back to generated data, which is also written to the cache
-                // file.
-                jsonresponse = JsonConvert.SerializeObject(CreateFakeCompData());
+                // file and handed to the UI as the cached data would be.
+                List<CompGameMetrics> fakeCompData = CreateFakeCompData();
+                UIClient.UpdateCompData(fakeCompData);
+                jsonresponse = JsonConvert.SerializeObject(fakeCompData);
 
 
             }
