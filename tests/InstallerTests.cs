@@ -54,7 +54,7 @@ public sealed class InstallerTests : IClassFixture<XvfbFixture>, IDisposable
     private string Hklm => Path.Combine(root, "registry", "LocalMachine");
     private string Target => Path.Combine(root, "Next Level");
     private string UiFolder => Path.Combine(Target, "Next-Level-win32-x64");
-    private string DataFolder => Path.Combine(Home, ".config", "GalviTor");
+    private string DataFolder => Path.Combine(Home, ".config", "Next Level Labs");
     private string DesktopShortcut => Path.Combine(Home, "Desktop", "Next Level.lnk");
     private string ProgramLog => Path.Combine(Home, ".config", "Next Level Labs", "Belnenex.log");
     private string CmdLog => Path.Combine(root, "cmd.log");
@@ -125,7 +125,9 @@ public sealed class InstallerTests : IClassFixture<XvfbFixture>, IDisposable
         Directory.CreateDirectory(UiFolder);
         File.WriteAllText(Path.Combine(UiFolder, "NorleVioLauncher.exe"), "launcher");
         Directory.CreateDirectory(DataFolder);
-        File.WriteAllText(Path.Combine(DataFolder, "history.json"), "{}");
+        // A match history as the program keeps it; the folder itself comes back with the log.
+        string history = Path.Combine(DataFolder, "21640matches.json");
+        File.WriteAllText(history, "[]");
         foreach (string name in new[] { "branch.json", "run.log", "notes.txt", "stats.csv" })
             File.WriteAllText(Path.Combine(Target, name), "");
         File.WriteAllText(DesktopShortcut, "");
@@ -136,16 +138,21 @@ public sealed class InstallerTests : IClassFixture<XvfbFixture>, IDisposable
             Directory.CreateDirectory(key);
             File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\"KEEPDATA\" type=\"int\">1</value></values>");
         }
+        // The UI runs while it is uninstalled.
+        string uiExe = Path.Combine(root, "bin", "EvneZo.exe");
+        File.Copy("/bin/sleep", uiExe);
+        using Process ui = Process.Start(uiExe, "60");
         string[] keys = answer == "Yes" ? new[] { "Return" } : answer == "No" ? new[] { "Tab", "Return" } : null;
 
         var (code, output) = Run(keys, "uninstall", "targetdir=" + Target);
 
         Assert.True(code == 0, output);
         Assert.False(Directory.Exists(UiFolder));
-        Assert.Equal(dataKept, Directory.Exists(DataFolder));
+        Assert.Equal(dataKept, File.Exists(history));
         Assert.Equal(new[] { "branch.json" }, Directory.GetFiles(Target).Select(Path.GetFileName));
         Assert.False(File.Exists(DesktopShortcut));
         Assert.Contains("sc delete evnezoservice", File.ReadAllText(CmdLog));
+        Assert.True(ui.WaitForExit(5000), "the running UI was not ended");
     }
 
     [Fact]

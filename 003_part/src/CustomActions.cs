@@ -261,7 +261,7 @@ public class CustomActions : Installer
         string targetDirectory = Context.Parameters["targetdir"];
         string serviceExePath = Path.Combine(targetDirectory, "evnezoservice.exe");
         string extractPath = Path.Combine(targetDirectory, "Next-Level-win32-x64");
-        string appFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GalviTor");
+        string appFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Next Level Labs");
 
         bool isKeepDataSet = false;
         bool isSuppresSurveySet = false;
