@@ -335,6 +335,7 @@ public class CloudTests : IClassFixture<CloudStandInServer>
         Assert.Equal(600.0, (double)match["duration"]);
         // The new totals are the baseline now, and the match went to the cloud.
         Assert.Equal(25.0, (double)JObject.Parse(File.ReadAllText(Path.Combine(program.DataDir, "TFT2LastStats.json")))["Scout"]["kills"]);
-        cloud.WaitForKept("matchdata", r => ((string)r["Data"]).Contains("\"GameID\":\"440\""));
+        var upload = JObject.Parse((string)cloud.WaitForKept("matchdata", r => ((string)r["Data"]).Contains("\"GameID\":\"440\""))["Data"]);
+        Assert.Equal(5.0, (double)JObject.Parse((string)upload["JSONString"])["kills"]);
     }
 }

@@ -70,6 +70,18 @@ public class GameTests : IClassFixture<GameProgram>
         return Finished(gameId).Last();
     }
 
+    /// <summary>
+    /// The row labels of one of a game's dashboard tables (updateMatchStats: the last match,
+    /// matchInfo: all matches), as the dashboard gets them when it selects the game.
+    /// </summary>
+    private List<string> Rows(string game, string table)
+    {
+        // The UI's messages are handled in turn: what earlier passes sent comes before this reply.
+        run.Ui.Ask("getversion", "", "VersionInfo");
+        run.Ui.Send("setcurrentgame", game);
+        return JToken.Parse(run.Ui.Receive(table))["strings"].Where(r => r.HasValues).Select(r => (string)r[0]).ToList();
+    }
+
     private List<JObject> Finished(string gameId)
     {
         try { return JArray.Parse(File.ReadAllText(MatchesFile(gameId))).OfType<JObject>().Where(m => !(bool)m["bMatchActive"]).ToList(); }
@@ -101,6 +113,7 @@ public class GameTests : IClassFixture<GameProgram>
             E("stats", "player_1", J(new[] { new { team = "Orange", player_name = "Them", local = "0", score = "100", team_score = "1" } })),
             E("match_info", "gameState", "Finished"));
         Assert.Equal(("rl-1", 420.0, 3.0, 2.0, true, 1.0), ((string)m["matchid"], (double)m["score"], (double)m["goals"], (double)m["saves"], (bool)m["bwin"], (double)m["opponent_score"]));
+        Assert.Contains("Win", Rows("Rocket League", "updateMatchStats"));
     }
 
     [Fact]
@@ -150,6 +163,7 @@ public class GameTests : IClassFixture<GameProgram>
             E("roster", "roster_0", J(new { is_local = "true", kills = "9", deaths = "4", damage = "7000", hero_name = "MERCY" })),
             E("match_info", "match_outcome", "victory"));
         Assert.Equal(("ow-1", 9, 4, 7000, true), ((string)m["matchid"], (int)m["kills"], (int)m["deaths"], (int)m["damage"], (bool)m["bwin"]));
+        Assert.Contains("Win", Rows("Overwatch 2", "updateMatchStats"));
     }
 
     [Fact]
@@ -168,6 +182,7 @@ public class GameTests : IClassFixture<GameProgram>
             E("match_info", "player_stats", J(new { damage_dealt = "15000", total_heal = "200" })),
             E("match_info", "match_outcome", "victory"), E("match_info", "match_end", ""));
         Assert.Equal((11f, 3f, "Storm", 15000f, true), ((float)m["kills"], (float)m["deaths"], (string)m["character_name"], (float)m["damage_dealt"], (bool)m["bwin"]));
+        Assert.Contains("Wins", Rows("Marvel Rivals", "matchInfo"));
     }
 
     [Fact]

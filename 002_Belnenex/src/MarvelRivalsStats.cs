@@ -490,7 +490,7 @@ namespace Belnenex
                         break;
 
                     case 9:
-                        this.rowstringlist[i].Add("Win");
+                        this.rowstringlist[i].Add("Wins");
                         for (int j = 1; j <= allMatches.Count; j++)
                         {
                             this.rowstringlist[i].Add(allMatches[j - 1].bwin == true ? "W" : "L");

@@ -256,7 +256,7 @@ namespace Belnenex
                             rowstringlist[i].Add("  ");
                         break;
                     case 7:
-                        rowstringlist[i].Add("Wins");
+                        rowstringlist[i].Add("Win");
                         rowstringlist[i].Add(lastGame.bwin ? "1" : "0");
                         // The list is never empty here because of the early return above. Example:
                         // 3 wins over 8 matches gives 0.375, shown as "37.5%" by the P1 format.
