@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Reflection;
 using System.Xml.Linq;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests;
@@ -101,6 +102,30 @@ public sealed class InstallerTests : IClassFixture<XvfbFixture>, IDisposable
         Assert.Contains("netsh advfirewall firewall add rule name=BelneNex Localhost dir=in action=allow program=" + Path.Combine(Target, "belnenex.exe"), commands);
         Assert.Contains("sc start evnezoservice", commands);
         Assert.Contains("Commit started", File.ReadAllText(ProgramLog));
+    }
+
+    [Fact]
+    public void Release_branch_from_the_installer_downloads_prompts_and_encrypts_the_program_data()
+    {
+        using var cloud = new CloudStandInServer();
+        using var program = new ProgramHarness(Home);
+        var (code, output) = Run(null, "install", "targetdir=" + Target, "branch=Release");
+        Assert.True(code == 0, output);
+
+        cloud.PointAt(program);
+        string folder = program.UseCopy();
+        program.Start("/noui");
+        using var ui = program.Connect();
+        Assert.Equal("Release", (string)JObject.Parse(ui.Ask("getversion", "", "VersionInfo"))["Branch"]);
+        string prompt = Path.Combine(program.DataDir, "ClassifierSystemPrompt_B.txt");
+        Poll.Until(() => File.Exists(prompt), "the prompt download");
+        Assert.Equal(File.ReadAllText(Path.Combine(CloudStandInServer.PromptDir, "ClassifierSystemPrompt_B.txt")), File.ReadAllText(prompt));
+        // Start-up encryption: the program's folder and its data folder; written data files: NL01.
+        Assert.StartsWith("NL01", File.ReadAllText(Path.Combine(folder, "belnenex.runtimeconfig.json")));
+        Assert.StartsWith("NL01", File.ReadAllText(Path.Combine(program.DataDir, "PingHost.txt")));
+        string comp = Path.Combine(program.DataDir, "CompGameMetrics.json");
+        Poll.Until(() => File.Exists(comp), "CompGameMetrics.json");
+        Assert.StartsWith("NL01", File.ReadAllText(comp));
     }
 
     [Fact]

@@ -15,7 +15,7 @@ public sealed class ProgramHarness : IDisposable
     public static readonly string ProgramDir = Path.Combine(RepoRoot, "002_Belnenex", "bin", Configuration, "net10.0");
     public static readonly string Executable = Path.Combine(ProgramDir, "belnenex");
 
-    public string Home { get; } = Directory.CreateTempSubdirectory("belnenex-").FullName;
+    public string Home { get; }
     public string DataDir => Path.Combine(Home, ".config", "Next Level Labs");
     public string LogText => File.Exists(Path.Combine(DataDir, "Belnenex.log")) ? File.ReadAllText(Path.Combine(DataDir, "Belnenex.log")) : "";
     public Process Process { get; private set; }
@@ -24,9 +24,14 @@ public sealed class ProgramHarness : IDisposable
     // The program allows one copy per machine and the service port is fixed, so runs of the
     // program from any test process on this machine take turns.
     private readonly FileStream machineLock = TakeMachineLock();
+    private string executable = Executable;
 
-    public ProgramHarness()
+    /// <summary>
+    /// A fresh home folder, or the given one (e.g. one an installer ran in).
+    /// </summary>
+    public ProgramHarness(string home = null)
     {
+        Home = home ?? Directory.CreateTempSubdirectory("belnenex-").FullName;
         Directory.CreateDirectory(DataDir);
         // The latency ping goes to this machine, not to the hosts the program names.
         File.WriteAllText(Path.Combine(DataDir, "PingHost.txt"), "127.0.0.1");
@@ -56,9 +61,22 @@ public sealed class ProgramHarness : IDisposable
         return dir?.FullName ?? throw new InvalidOperationException("Program.sln not found");
     }
 
+    /// <summary>
+    /// From now on runs the program from a copy of its folder in Home, and returns the copy: a
+    /// start on a release branch encrypts every .txt and .json below the program's own folder.
+    /// </summary>
+    public string UseCopy()
+    {
+        string copy = Path.Combine(Home, "program");
+        using (var cp = System.Diagnostics.Process.Start("cp", new[] { "-a", ProgramDir, copy }))
+            cp.WaitForExit();
+        executable = Path.Combine(copy, "belnenex");
+        return copy;
+    }
+
     public ProcessStartInfo StartInfo(params string[] args)
     {
-        var psi = new ProcessStartInfo(Executable) { WorkingDirectory = Home, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        var psi = new ProcessStartInfo(executable) { WorkingDirectory = Home, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (string arg in args)
             psi.ArgumentList.Add(arg);
         psi.Environment["HOME"] = Home;
@@ -79,21 +97,23 @@ public sealed class ProgramHarness : IDisposable
     }
 
     /// <summary>
-    /// Starts the program and waits until its UI server listens.
+    /// Starts the program and waits until its UI server listens; a start after Stop reads only
+    /// the new part of the log.
     /// </summary>
     public void Start(params string[] args)
     {
+        int from = LogText.Length;
         Process = System.Diagnostics.Process.Start(StartInfo(args));
         Process.StandardOutput.ReadToEndAsync();
         Process.StandardError.ReadToEndAsync();
         var deadline = DateTime.UtcNow.AddSeconds(60);
-        while (DateTime.UtcNow < deadline && !LogText.Contains("Belnenex Initialization complete"))
+        while (DateTime.UtcNow < deadline && !LogText.Substring(from).Contains("Belnenex Initialization complete"))
         {
             Assert.False(Process.HasExited, "the program ended during start-up:\n" + LogText);
             Thread.Sleep(200);
         }
         string marker = "IPv4 prefix: http://127.0.0.1:";
-        string log = LogText;
+        string log = LogText.Substring(from);
         int at = log.LastIndexOf(marker);
         Assert.True(at >= 0, "the UI server did not start:\n" + log);
         Port = int.Parse(log.Substring(at + marker.Length).Split('/')[0]);
@@ -107,6 +127,15 @@ public sealed class ProgramHarness : IDisposable
     }
 
     public bool WaitForExit(int milliseconds) => Process.WaitForExit(milliseconds);
+
+    /// <summary>
+    /// Ends the program at once, as a power cut would; what it keeps must be on disk already.
+    /// </summary>
+    public void Stop()
+    {
+        Process.Kill(true);
+        Process.WaitForExit(10_000);
+    }
 
     public void Dispose()
     {

@@ -136,6 +136,59 @@ public class ProgramTests
     }
 
     [Fact]
+    public void DataCollectionChoiceSurvivesARestartAndIsTheOneTheLibrarySets()
+    {
+        using var program = new ProgramHarness();
+        string Answer(string set = null)
+        {
+            program.Start("/noui");
+            using var ui = program.Connect();
+            string answer = ui.Ask("getdatacollection", "", "setDataCollection");
+            if (set != null)
+            {
+                ui.Send("setdatacollection", set);
+                Assert.Equal(set, ui.Ask("getdatacollection", "", "setDataCollection"));
+            }
+            program.Stop();
+            return answer;
+        }
+
+        Assert.Equal("true", Answer("false"));
+        Assert.Equal("false", Answer());
+
+        // 001's PrivacySetting, called from this process on the program's home.
+        string home = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", program.Home);
+        try
+        {
+            PrivacySetting.SetPolicy(Belnenex.PrivacyPolicy.Open);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", home);
+        }
+        Assert.Equal("true", Answer());
+    }
+
+    [Fact]
+    public void SystemGuidOfTheReferralLinkIsTheSameInTwoStarts()
+    {
+        using var program = new ProgramHarness();
+        string Link()
+        {
+            program.Start("/noui");
+            using var ui = program.Connect();
+            string link = (string)JObject.Parse(ui.Ask("getreferallink", "", "ReferralLink"))["message"];
+            program.Stop();
+            return link;
+        }
+
+        string first = Link();
+        Assert.Contains("?guid=", first);
+        Assert.Equal(first, Link());
+    }
+
+    [Fact]
     public void NamedPipeRelaysSignedUiMessagesAndRefusesBadSignatures()
     {
         using var program = new ProgramHarness();
