@@ -8,7 +8,7 @@ using Newtonsoft.Json.Linq;
 
 /// <summary>
 /// The jobs that read this machine: the hardware inventory, the sampling pass with game detection,
-/// and the RealTime sensors.
+/// the new-game notification, and the RealTime sensors.
 /// </summary>
 [Collection("program")]
 public class MachineTests
@@ -49,53 +49,99 @@ public class MachineTests
         Assert.DoesNotContain("Update Data Error 1", program.LogText);
     }
 
+    /// <summary>
+    /// Starts a copy of bash under a process name, running the given script.
+    /// </summary>
+    private static Process StartAs(ProgramHarness program, string name, string script)
+    {
+        string path = Path.Combine(program.Home, name);
+        if (!File.Exists(path))
+            File.Copy("/bin/bash", path);
+        File.SetUnixFileMode(path, File.GetUnixFileMode(path) | UnixFileMode.UserExecute);
+        return Process.Start(path, new[] { "-c", script });
+    }
+
     [Fact]
-    public void AKnownGameIsDetectedItsFramesAreCountedAndItsRecordIsClosedAndKeptWhenItEnds()
+    public void AKnownGameIsDetectedItsFramesAndCpuAreCountedAndItsRecordIsClosedAndKeptWhenItEnds()
     {
         using var program = new ProgramHarness();
-        // The game: a shell under Valorant's process name that presents about 60 frames a second
-        // to the PresentMon stand-in.
-        string game = Path.Combine(program.Home, "VALORANT-Win64-Shipping");
-        File.Copy("/bin/bash", game);
-        File.SetUnixFileMode(game, File.GetUnixFileMode(game) | UnixFileMode.UserExecute);
-        using var gameProcess = Process.Start(game, new[] { "-c", "mkdir -p /tmp/presentmon-standin; while :; do echo >> /tmp/presentmon-standin/$$; sleep 0.016; done" });
+        // The game: a shell under Team Fortress 2's process name (a known game the catalog does not
+        // list, so the dashboard shows its sessions' metrics) that keeps a core busy and presents a
+        // frame to the PresentMon stand-in every 16 ms.
+        var gameStarted = DateTime.UtcNow;
+        using var gameProcess = StartAs(program, "tf_win64", "mkdir -p /tmp/presentmon-standin; while :; do echo >> /tmp/presentmon-standin/$$; s=${EPOCHREALTIME/./}; while (( ${EPOCHREALTIME/./} - s < 16000 )); do :; done; done");
+        double cpuShare = 100.0 / File.ReadLines("/proc/cpuinfo").Count(l => l.StartsWith("processor"));
         try
         {
             program.Start("/noui");
-            var started = DateTime.UtcNow;
             string appStats = Path.Combine(program.DataDir, "AppStats.json");
             JObject record() => (JObject)JArray.Parse(File.ReadAllText(appStats)).Single(r => (int)r["ProcessID"] == gameProcess.Id);
 
             // The first pass at start finds it as a known game.
-            Assert.Equal("Valorant", (string)record()["FriendlyName"]);
+            Assert.Equal("Team Fortress 2", (string)record()["FriendlyName"]);
             Assert.True((bool)record()["bIsGame"]);
 
             using var ui = program.Connect();
             ui.Send("getgames");
-            Assert.Contains("Valorant", ui.Receive("updateGameList"));
-            Assert.Contains("FPS", ui.Receive("updateMetrics"));
+            Assert.Contains("Team Fortress 2", ui.Receive("updateGameList"));
 
-            // The game ends a few seconds before the next pass (30 s after the first one).
-            while (DateTime.UtcNow < started.AddSeconds(24))
-                Thread.Sleep(200);
+            // The first pass that samples frames (the one at start comes too soon after PresentMon
+            // started) shows the rate the game presented.
+            JToken fps;
+            do
+                fps = JObject.Parse(ui.Receive("updateMetrics", 60))["metrics"].First(m => (string)m["metric"] == "FPS")["value"];
+            while ((double)fps <= 0);
+            double rate = File.ReadLines("/tmp/presentmon-standin/" + gameProcess.Id).Count() / (DateTime.UtcNow - gameStarted).TotalSeconds;
+            Assert.InRange((double)fps, rate * 0.8, rate * 1.2);
+
             gameProcess.Kill();
-            var deadline = DateTime.UtcNow.AddSeconds(30);
+            var deadline = DateTime.UtcNow.AddSeconds(45);
             while (DateTime.UtcNow < deadline && !(bool)record()["Touched"])
                 Thread.Sleep(500);
 
             var closed = record();
             Assert.True((bool)closed["Touched"]);
             Assert.False((bool)closed["IsRunning"]);
-            Assert.Equal(1, (int)closed["FPSSamples"]);
-            Assert.InRange((int)closed["FPS"], 10, 120);
-            Assert.Equal(1, (int)closed["Samples"]);
+            Assert.InRange((double)closed["FPS"] / (int)closed["FPSSamples"], rate * 0.8, rate * 1.2);
             Assert.True((double)closed["totalMemory"] > 0);
-            Assert.True((double)closed["totalCPU"] >= 0);
+            Assert.InRange((double)closed["totalCPU"] / (int)closed["Samples"], cpuShare * 0.8, 100);
         }
         finally
         {
             if (!gameProcess.HasExited)
                 gameProcess.Kill();
+        }
+    }
+
+    [Fact]
+    public void AGameThatStartsIsAnnouncedToTheUiAndProcessesNotKnownAsGamesAreNot()
+    {
+        using var program = new ProgramHarness();
+        const string loop = "while :; do sleep 1; done";
+        // Valorant was played before (it runs when the program starts), so it is on the UI's list.
+        var processes = new List<Process> { StartAs(program, "VALORANT-Win64-Shipping", loop) };
+        try
+        {
+            program.Start("/noui");
+            using var ui = program.Connect();
+            ui.Send("getgames");
+            Assert.Contains("Valorant", ui.Receive("updateGameList"));
+            ui.Send("setcurrentgame", "All Games"); // the game's start must select it again
+
+            // A process on KnownNotGames and one not on the known list (named as a catalog game);
+            // the detector looks every second, then the game starts again.
+            processes.Add(StartAs(program, "steam", loop));
+            processes.Add(StartAs(program, "Fortnite", loop));
+            Thread.Sleep(2500);
+            processes.Add(StartAs(program, "VALORANT-Win64-Shipping", loop));
+
+            var notify = JObject.Parse(ui.Receive("notifyNewGame"));
+            Assert.Equal(("Valorant", "21640", 0, 0), ((string)notify["label"], (string)notify["gameID"], (int)notify["width"], (int)notify["height"]));
+            Assert.Equal("Valorant", (string)JObject.Parse(ui.Ask("getcurrentgame", "", "setCurrentGame"))["value"]);
+        }
+        finally
+        {
+            processes.ForEach(p => p.Kill());
         }
     }
 

@@ -1,23 +1,25 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Threading;
 
 namespace Belnenex
 {
     /// <summary>
-    /// Watches which window has focus and tells the UI when a supported game's window (its
-    /// window class in the supported-games catalog) takes it.
+    /// Tells the UI once when a supported game's process starts. The process is named as the
+    /// sampling pass names it (the known-games lists, then the supported-games catalog); its window
+    /// is the one of the catalog's window class, where the catalog gives one.
     /// </summary>
     internal static class GameDetector
     {
         private static Timer timer;
-        private static IntPtr lastWindow = IntPtr.Zero;
+        // The processes already looked at; processes running when the program starts are no game start.
+        private static readonly HashSet<int> seen = new HashSet<int>();
 
-        [DllImport("user32.dll")]
-        private static extern IntPtr GetForegroundWindow();
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        private static extern int GetClassName(IntPtr hWnd, StringBuilder className, int maxCount);
+        private static extern IntPtr FindWindow(string className, string windowName);
         [DllImport("user32.dll")]
         private static extern bool GetWindowRect(IntPtr hWnd, out RECT rect);
 
@@ -26,35 +28,47 @@ namespace Belnenex
 
         public static void Start()
         {
-            timer = new Timer(_ => CheckForeground(), null, 1000, 1000);
+            seen.UnionWith(Process.GetProcesses().Select(p => p.Id));
+            timer = new Timer(_ => CheckProcesses(), null, 1000, 1000);
         }
 
-        private static void CheckForeground()
+        private static void CheckProcesses()
         {
             try
             {
-                IntPtr window = GetForegroundWindow();
-                if (window == IntPtr.Zero || window == lastWindow)
-                    return;
-                lastWindow = window;
-                var className = new StringBuilder(256);
-                GetClassName(window, className, className.Capacity);
-                foreach (SupportedGame game in new SupportedGame().ReadSupportedGames())
+                Process[] running = Process.GetProcesses();
+                lock (seen)
                 {
-                    if (!string.IsNullOrEmpty(game.windowclass) && game.windowclass == className.ToString())
+                    seen.IntersectWith(running.Select(p => p.Id));
+                    foreach (Process process in running.Where(p => seen.Add(p.Id)))
                     {
-                        GetWindowRect(window, out RECT rect);
-                        Logger.Log("GameDetector: " + game.label + " has focus");
-                        UIClient.NotifyNewGame(game.label, false, rect.Right - rect.Left, rect.Bottom - rect.Top, window);
-                        return;
+                        string name = process.ProcessName;
+                        if (!ProcessUtils.IsKnownGame(name, process.Id))
+                            continue;
+                        string label = ProcessUtils.GetFriendlyName(name) ?? name;
+                        if (ProcessUtils.IsKnownNotGame(name, label) || !UIClient.IsGameSupported(label))
+                            continue;
+                        int width = 0, height = 0;
+                        nint? window = null;
+                        string windowClass = UIClient.GetGameWindowClass(label);
+                        if (OperatingSystem.IsWindows() && !string.IsNullOrEmpty(windowClass))
+                        {
+                            IntPtr found = FindWindow(windowClass, null);
+                            if (found != IntPtr.Zero && GetWindowRect(found, out RECT rect))
+                            {
+                                window = found;
+                                width = rect.Right - rect.Left;
+                                height = rect.Bottom - rect.Top;
+                            }
+                        }
+                        Logger.Log("GameDetector: " + label + " started, process " + process.Id);
+                        UIClient.NotifyNewGame(label, false, width, height, window);
                     }
                 }
             }
             catch (Exception ex)
             {
-                // No window system to ask (user32 is missing): there is nothing to watch.
-                Logger.Log("GameDetector stopped: " + ex.Message);
-                Close();
+                Logger.Log("GameDetector Error: " + ex.Message);
             }
         }
 

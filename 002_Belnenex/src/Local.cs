@@ -31,7 +31,10 @@ namespace Belnenex
                 Logger.Log("GetCountry Error: " + ex.Message);
             }
 
-            // Fallback using CultureInfo
+            // Fallback using CultureInfo. The invariant culture (a host with no locale set) has no
+            // region: no country.
+            if (CultureInfo.CurrentCulture.Name == "")
+                return "";
             RegionInfo region = new RegionInfo(CultureInfo.CurrentCulture.LCID);
             return region.TwoLetterISORegionName;
         }

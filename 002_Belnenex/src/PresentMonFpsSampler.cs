@@ -87,9 +87,12 @@ namespace Belnenex
             double seconds;
             lock (countLock)
             {
+                // A window shorter than a second gives no sample; its frames count in the next one.
+                seconds = (DateTime.UtcNow - windowStart).TotalSeconds;
+                if (seconds < 1)
+                    return new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                 counts = frameCounts;
                 frameCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-                seconds = Math.Max(1, (DateTime.UtcNow - windowStart).TotalSeconds);
                 windowStart = DateTime.UtcNow;
             }
             var fps = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);

@@ -161,20 +161,21 @@ namespace System.Management
         }
 
         /// <summary>
-        /// One processor per physical package of /proc/cpuinfo; cache sizes in KB from cpu0's caches.
+        /// One processor per physical package of /proc/cpuinfo; cache sizes in KB: the sum of the
+        /// package's distinct caches of each level (a cache its processors share counts once).
         /// </summary>
         private static List<Dictionary<string, object>> Processors()
         {
-            var caches = new Dictionary<string, object>();
-            const string cacheDir = "/sys/devices/system/cpu/cpu0/cache";
-            if (Directory.Exists(cacheDir))
-                foreach (string index in Directory.GetDirectories(cacheDir, "index*"))
-                    if (Read(Path.Combine(index, "type")) != "Instruction" && uint.TryParse(Read(Path.Combine(index, "size"))?.TrimEnd('K'), out uint kb))
-                        caches["L" + Read(Path.Combine(index, "level")) + "CacheSize"] = kb;
             string text = File.ReadAllText("/proc/cpuinfo");
             var blocks = text.Split("\n\n", StringSplitOptions.RemoveEmptyEntries).Select(b => Fields(b.Split('\n'), ':')).ToList();
             return blocks.GroupBy(b => b.GetValueOrDefault("physical id")).Select(package =>
             {
+                var caches = new Dictionary<string, object>();
+                var indexes = package.Select(p => $"/sys/devices/system/cpu/cpu{p.GetValueOrDefault("processor")}/cache").Where(Directory.Exists)
+                    .SelectMany(dir => Directory.GetDirectories(dir, "index*")).Where(index => Read(Path.Combine(index, "type")) != "Instruction");
+                foreach (var level in indexes.GroupBy(index => Read(Path.Combine(index, "level"))))
+                    caches["L" + level.Key + "CacheSize"] = (uint)level.DistinctBy(index => Read(Path.Combine(index, "shared_cpu_list")))
+                        .Sum(index => uint.TryParse(Read(Path.Combine(index, "size"))?.TrimEnd('K'), out uint kb) ? kb : 0L);
                 var cpu = package.First();
                 return new Dictionary<string, object>
                 {
@@ -256,7 +257,8 @@ namespace System.Management
 
         /// <summary>
         /// Network interfaces other than loopback; NetConnectionID is the name Windows gives such a
-        /// connection: "Wi-Fi" for a wireless one, "Ethernet" for a wired one.
+        /// connection: "Wi-Fi" for a wireless one, "Ethernet" for a wired one. Name is the adapter's
+        /// description, which for a wired one tells its driver, link speed and kind.
         /// </summary>
         private static List<Dictionary<string, object>> NetworkAdapters()
         {
@@ -266,7 +268,12 @@ namespace System.Management
                 {
                     string name = Path.GetFileName(nic);
                     string id = Directory.Exists(Path.Combine(nic, "wireless")) ? "Wi-Fi" : Read(Path.Combine(nic, "type")) == "1" ? "Ethernet" : name;
-                    adapters.Add(new() { ["Name"] = name, ["Caption"] = name, ["NetConnectionID"] = id });
+                    string driver = Path.GetFileName(new FileInfo(Path.Combine(nic, "device", "driver")).LinkTarget) ?? "Virtual";
+                    string speed = int.TryParse(Read(Path.Combine(nic, "speed")), out int mbps) ? mbps switch
+                    {
+                        >= 10000 => "10 Gigabit ", >= 5000 => "5 Gigabit ", >= 2500 => "2.5 Gigabit ", >= 1000 => "Gigabit ", >= 100 => "Fast ", _ => "",
+                    } : "";
+                    adapters.Add(new() { ["Name"] = id == "Ethernet" ? $"{driver} {speed}Ethernet Adapter" : name, ["Caption"] = name, ["NetConnectionID"] = id });
                 }
             return adapters;
         }
