@@ -499,7 +499,7 @@ namespace EvneZoService
                     AudioActiveCount += appinfo.AudioActiveCount;
                  }
 
-                if (appinfo.OnBatteryCount > 0) 
+                if (appinfo.OnBatterySamples > 0) 
                 {
                     OnBatteryCount += appinfo.OnBatteryCount;
                     OnBatterySamples += appinfo.OnBatterySamples;
