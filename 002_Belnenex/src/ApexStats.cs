@@ -166,9 +166,8 @@ namespace Belnenex
                     avgStats.damage += match.damage;
                     avgStats.totalteams += match.totalteams;
                     avgStats.totalplayers += match.totalplayers;
-                    // teamsalive is assigned rather than summed, yet it is still divided below;
-                    // with 4 matches whose last teamsalive is 8, the "average" comes out as 2.
-                    avgStats.teamsalive = match.teamsalive; // Use the latest value
+                    // teamsalive is summed like the other counts and divided below.
+                    avgStats.teamsalive += match.teamsalive;
                     avgStats.playersalive += match.playersalive;
                     avgStats.ultimate_cooldown += match.ultimate_cooldown;
                     avgStats.cash += match.cash;
@@ -280,7 +279,7 @@ namespace Belnenex
             int positionSquadKills = ApexMatches.FindIndex(a => a.squadkills == lastGame.squadkills) + 1;
             ApexMatches.Sort((x, y) => y.assists.CompareTo(x.assists));
             int positionAssists = ApexMatches.FindIndex(a => a.assists == lastGame.assists) + 1;
-            ApexMatches.Sort((x, y) => x.damage.CompareTo(y.damage));
+            ApexMatches.Sort((x, y) => y.damage.CompareTo(x.damage));
             int positionDamage = ApexMatches.FindIndex(a => a.damage == lastGame.damage) + 1;
             ApexMatches.Sort((x, y) => y.ultimate_cooldown.CompareTo(x.ultimate_cooldown));
             int positionUltimate_Cooldown = ApexMatches.FindIndex(a => a.ultimate_cooldown == lastGame.ultimate_cooldown) + 1;
@@ -655,6 +654,8 @@ namespace Belnenex
                         // Collect Match Stats
                         if (feature == "me")
                         {
+                            try
+                            {
                             if (string.IsNullOrEmpty(stats.Value<string>("value")) == false)
                             {
                                 string jsonString = stats.Value<string>("value");
@@ -675,6 +676,11 @@ namespace Belnenex
                                         }
                                     }
                                 }
+                            }
+                            }
+                            catch (Exception ex)
+                            {
+                                Logger.Log(gamename + " specific stats Error: " + ex.Message);
                             }
                             // Every "me" event stops here, even an empty one, so it never reaches
                             // the end checks below.
