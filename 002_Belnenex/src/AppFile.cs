@@ -83,7 +83,8 @@ namespace Belnenex
             // Log files are excluded from encryption to preserve log structure/parsing
             if (System.IO.Path.GetExtension(path).Equals(".log", StringComparison.OrdinalIgnoreCase))
             {
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path) ?? ".");
+                string? logDir = System.IO.Path.GetDirectoryName(path);
+                Directory.CreateDirectory(string.IsNullOrEmpty(logDir) ? "." : logDir);
                 System.IO.File.AppendAllText(path, contents, encoding);
                 return;
             }
