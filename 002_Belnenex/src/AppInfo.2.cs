@@ -117,13 +117,13 @@ namespace Belnenex
             float percentmemory = 0;
             if (Samples > 1)
             {
-                // Dividing by TotalMemory happens only when Samples > 1; otherwise the raw total
-                // is used unscaled.
+                // Dividing by Samples happens only when Samples > 1; otherwise the total is
+                // scaled by TotalMemory alone.
                 avgmemory = (float)totalMemory / (float)Samples / (float)TotalMemory;
             }
             else
             {
-                avgmemory = (float)totalMemory;
+                avgmemory = (float)totalMemory / (float)TotalMemory;
             }
             percentmemory = ((1 - avgmemory) * 100);
             // Negative results are replaced with 90.
