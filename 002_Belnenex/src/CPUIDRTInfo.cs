@@ -426,6 +426,7 @@ namespace Belnenex
 
                             for (sCounter = 0; sCounter < sCount; sCounter++)
                             {
+                                lSensorName = "";
                                 if (lSensorName != null)
                                 {
                                     if(pSDK.GetSensorInfos(dCounter, sCounter, cat, ref securifierflags, ref lSensorName, ref smalldatasize, ref curValue, ref avgValue, ref maxValue))
