@@ -151,6 +151,11 @@ namespace Belnenex
 
             string requestJson = JsonConvert.SerializeObject(request);
 
+            lock (_lock)
+            {
+                _pendingUserQuestion = userQuestion;
+            }
+
             // Call LLMServer via UIClient
             var (ok, responseText) = UIClient.SendServiceRequestWithResponse("llmclassifier", requestJson);
             if (!ok || string.IsNullOrWhiteSpace(responseText))
@@ -674,6 +679,14 @@ RELATION LOGIC:
 - ""followup"" if the question logically continues the previous topic.
 - ""new_topic"" if the question changes topic.
 - ""unclear"" if ambiguous (default to new_topic behavior).
+
+-----------------------------------------------------
+EXAMPLES:
+{EXAMPLES}
+
+-----------------------------------------------------
+USER'S NEW QUESTION:
+{USER_QUESTION}
 
 -----------------------------------------------------
 OUTPUT:
