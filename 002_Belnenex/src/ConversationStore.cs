@@ -483,8 +483,10 @@ public sealed class Conversations
             if (!_byId.TryGetValue(id, out var conv)) return;
 
             // The old name's entry is removed before the rename and the new one is added after it.
-            // If the new name already belongs to another thread, that entry is overwritten to
-            // point here.
+            // If the new name already belongs to another thread, a numbered name such as
+            // "Chat (2)" is taken instead.
+            if (_nameToId.TryGetValue(newName.Trim(), out var existingId) &&
+                !string.Equals(existingId, conv.Id, StringComparison.OrdinalIgnoreCase)) newName = GenerateUniqueName(newName);
             _nameToId.Remove(conv.Name);
             conv.Rename(newName.Trim());
             _nameToId[conv.Name] = conv.Id;
