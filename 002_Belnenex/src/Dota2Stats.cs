@@ -735,9 +735,10 @@ namespace Belnenex
                             recordcount++;
                             bInMatch = true;
                             matchid = matchIdVal;
-                            // A start event always begins a fresh record. Values gathered before
-                            // it for an earlier match do not carry over.
-                            Matchstat = new Dota2MatchStats();
+                            // A start event for a new id begins a fresh record. Values gathered
+                            // before it for an earlier match do not carry over.
+                            if (Matchstat == null || Matchstat.matchid != matchid)
+                                Matchstat = new Dota2MatchStats();
                             Matchstat.matchid = matchid;
                             Matchstat.bMatchActive = true;
                         }
@@ -752,7 +753,7 @@ namespace Belnenex
                     else if (feature == "game_state_changed" && key == "game_state")
                     {
                         var val = json.Value<string>("value");
-                        if (val == "playing")
+                        if (val == "playing" && (!bInMatch || Matchstat == null))
                         {
                             Logger.Log("New Dota2 Match Found: ");
                             recordcount++;
