@@ -56,9 +56,10 @@ public static class EncryptedFile
         if (path == null) throw new ArgumentNullException(nameof(path));
         if (plaintext == null) throw new ArgumentNullException(nameof(plaintext));
 
-        // GetDirectoryName returns null for a root path, so "." keeps CreateDirectory from
-        // throwing; an empty result for a bare file name is not covered by this guard.
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
+        // GetDirectoryName returns null for a root path and an empty string for a bare file name,
+        // so "." keeps CreateDirectory from throwing in both cases.
+        var dir = Path.GetDirectoryName(path);
+        Directory.CreateDirectory(string.IsNullOrEmpty(dir) ? "." : dir);
 
         // CHECK THE SETTING
         if (!EnableEncryption.Value)
