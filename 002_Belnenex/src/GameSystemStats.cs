@@ -146,8 +146,7 @@ namespace Belnenex
 
         static public string GetAllGameStats(string gamename)
         {
-            // The system and match data are merged into result, but the method returns only the
-            // match string, so system data never reaches the caller.
+            // The system and match data are merged into result, which is returned to the caller.
             var system = Read(gamename, 10)!;
 
             if(system == null)
@@ -175,7 +174,7 @@ namespace Belnenex
 
             string result = JsonMerger.MergeLists(match ,system, "matchid", "timestamp", false)!; // merge without adding empty values
 
-            return match;
+            return result;
         }
 
         static public string GetAvgMatchStatsString(string gamename)
