@@ -157,11 +157,9 @@ namespace Belnenex
                 {
                     lock (CodeLocks.GetFileLock(fullPath))
                     {
-                        // Returns the last raw text line of the file, not the last parsed match.
-                        // When the file was written as one JSON array, that line is the whole
-                        // array. An empty file makes Last() throw, and this returns null after
-                        // logging.
-                        lastmatch = File.ReadLines(fullPath).Last();
+                        // Returns the last entry of the stored JSON array as JSON text.
+                        // An empty file or an empty array returns null.
+                        lastmatch = JsonConvert.DeserializeObject<JArray>(AppFile.ReadAllText(fullPath))?.Last?.ToString(Formatting.None);
                     }
                 }
             }
