@@ -73,6 +73,10 @@ namespace Belnenex
                         JSONString = "[";
                         for (int i = startIndex; i < JSONStringArray.Length; i++)
                         {
+                            // AppendList's callers end each entry with a newline of their own, so
+                            // entries are separated by blank lines, which are skipped.
+                            if (string.IsNullOrWhiteSpace(JSONStringArray[i])) continue;
+                            if (JSONString.Length > 1) JSONString += ",";
                             JSONString += JSONStringArray[i];
                         }
 
