@@ -39,6 +39,7 @@ namespace Belnenex
                 var normalizedData2 = data2.Select(record => NormalizeKeys(record)).ToList();
 
                 // Merge the lists based on matchingField (matchingField is lowercased since keys are normalized)
+                matchingField = matchingField.ToLower();
                 var mergedData = normalizedData1
                     .Where(r => r.ContainsKey(matchingField) && r[matchingField] != null) // Make sure 'matchingField' exists and is not null
                     .ToDictionary(r => r[matchingField]!.ToString()!.ToLower(), r => r); // Ignore case by converting to lowercase
@@ -87,7 +88,7 @@ namespace Belnenex
             catch (Exception ex)
             {
                 Logger.Log("MergeLists: " + ex.Message);
-                return jsonList1 + " " + jsonList2;
+                return jsonList1;
             }
         }
 
