@@ -3209,9 +3209,8 @@ namespace Belnenex
 
             parsedanswer.TotalTime = elapsedtime;
             Logger.Log($"AI Analysis - Chatgpt Time: {parsedanswer.ResponseTime} secs, Total Time: {parsedanswer.TotalTime.ToString()} secs", null);
-            // Turns escaped "\\n" back to "\n" and strips escaped quotes from the whole payload,
-            // including quotes inside the answer.
-            var json = JsonConvert.SerializeObject(parsedanswer).Replace(@"\\n", @"\n").Replace("\\\"", "");
+            // Turns escaped "\\n" back to "\n" in the whole payload.
+            var json = JsonConvert.SerializeObject(parsedanswer).Replace(@"\\n", @"\n");
             UIClient.SendCommandToClientAsync("gameaianalysis", json);
             return true;
         }
