@@ -464,6 +464,7 @@ namespace Belnenex
                 }
 
                 PUBGMatchStats? match = null;
+                bool bOwnRankSet = false;
 
                 string MatInf = "";
 
@@ -523,6 +524,7 @@ namespace Belnenex
                             match.TimeStamp = System.DateTime.Now;
                             match.total_teams = TotalTeams;
                             match.mode = Mode;
+                            bOwnRankSet = false;
 
                         }
 
@@ -581,11 +583,12 @@ namespace Belnenex
 
                                         if (!string.IsNullOrEmpty(RosterObj.Value<string>("ranking")))
                                         {
-                                            // Each roster entry sets rank to its ranking minus
-                                            // one, for example a ranking of 4 gives 3. For the
+                                            // Until the player's own entry is seen, each roster
+                                            // entry sets rank to its ranking minus one, for
+                                            // example a ranking of 4 gives 3. For the
                                             // entry whose player equals match.name, rank is then
                                             // set to the ranking as given.
-                                            if (match != null) match.rank = RosterObj.Value<float>("ranking") - 1;  //Subtract 1 from rank to get correct place
+                                            if (match != null && !bOwnRankSet) match.rank = RosterObj.Value<float>("ranking") - 1;  //Subtract 1 from rank to get correct place
                                         }
 
                                         if (match != null && player == match.name)
@@ -594,7 +597,7 @@ namespace Belnenex
                                             if (!string.IsNullOrEmpty(RosterObj.Value<string>("team"))) { match.team = RosterObj.Value<int>("team"); }
                                             if (!string.IsNullOrEmpty(RosterObj.Value<string>("damage"))) { match.damage = RosterObj.Value<float>("damage"); }
                                             if (!string.IsNullOrEmpty(RosterObj.Value<string>("assists"))) { match.assists = RosterObj.Value<float>("assists"); }
-                                            if (!string.IsNullOrEmpty(RosterObj.Value<string>("ranking"))) { match.rank = RosterObj.Value<float>("ranking"); }
+                                            if (!string.IsNullOrEmpty(RosterObj.Value<string>("ranking"))) { match.rank = RosterObj.Value<float>("ranking"); bOwnRankSet = true; }
                                         }
 
                                     }
@@ -693,6 +696,7 @@ namespace Belnenex
                                 match = null;
                                 count++;
                                 MatInf = DateTime.Now.ToString();
+                                bOwnRankSet = false;
                                 match = new();
                                 match.matchid = MatInf;
                                 match.name = PlayerName;
