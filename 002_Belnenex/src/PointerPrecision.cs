@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using System;
 using System.Diagnostics;
 using System.Management;
+using System.Runtime.InteropServices;
 
 namespace Belnenex
 {
@@ -50,9 +51,9 @@ namespace Belnenex
                         if (value != null)
                         {
                             int mouseSpeed = Convert.ToInt32(value);
-                            // Any MouseSpeed other than 10 is taken as on, including a missing
-                            // key, which counts as off.
-                            return mouseSpeed != 10;
+                            // Any MouseSpeed other than 0 is taken as on; a missing
+                            // key counts as off.
+                            return mouseSpeed != 0;
                         }
                     }
                 }
@@ -67,7 +68,7 @@ namespace Belnenex
 
         /// <summary>
         /// This might not be true.
-        /// Turn off Enhanced Pointer Precision by adjusting the mouse sensitivity to medium.
+        /// Turn off Enhanced Pointer Precision by setting MouseSpeed to 0.
         /// </summary>
         public static bool TurnOffEnhancedPointerPrecision()
         {
@@ -81,10 +82,10 @@ namespace Belnenex
                         if (value != null)
                         {                           
                             int mouseSpeed = Convert.ToInt32(value);
-                            // Writes 10 as an integer; the value is only written when one already
+                            // Writes 0 as a string; the value is only written when one already
                             // exists.
-                            value = 10;
-                            key.SetValue("MouseSpeed", value); // Medium sensitivity
+                            value = "0";
+                            key.SetValue("MouseSpeed", value); // Acceleration off
                             return true;
                         }
                     }
@@ -97,6 +98,17 @@ namespace Belnenex
                 return false;
             }
         }
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern bool SystemParametersInfo(uint uiAction, uint uiParam, int[] pvParam, uint fWinIni);
+
+        private static bool ApplyPointerPrecisionOff()
+        {
+            int[] mouse = new int[3];
+            if (!SystemParametersInfo(0x0003, 0, mouse, 0)) return false;
+            mouse[2] = 0;
+            return SystemParametersInfo(0x0004, 0, mouse, 0x01 | 0x02);
+        }
+
         // Might not be true
         private bool GetEnhancedPointerPrecision()
         {
@@ -125,9 +137,10 @@ namespace Belnenex
         {
             try
             {
-                // The registry is written before the Control Panel mouse page opens, so the page
+                // The setting is turned off and applied before the Control Panel mouse page opens, so the page
                 // shows the new value.
-                TurnOffEnhancedPointerPrecision();
+                if (IsEnhancedPointerPrecisionEnabled() && !(TurnOffEnhancedPointerPrecision() && ApplyPointerPrecisionOff()))
+                    Logger.Log("OpenMouseSettings: pointer precision could not be turned off.");
                 string parent = "main.cpl";
                 // Opens main.cpl at a given tab index.
                 string child = "@0,2";
