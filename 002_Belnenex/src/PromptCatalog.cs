@@ -68,19 +68,21 @@ namespace Belnenex
                 if (_initialized) return;
 
                 string file = ProcessUtils.GetFullyQualifiedFileName(StorageFile, true);
+                bool loadFailed = false;
                 if (File.Exists(file))
                 {
                     try
                     {
                         // If the file is unreadable or the JSON is invalid, the catalog falls back
-                        // to the defaults below. The following save then overwrites the stored
-                        // file with those defaults.
+                        // to the defaults below. The stored file is then left as it is at startup.
                         var loaded = JsonConvert.DeserializeObject<List<PromptTopic>>(AppFile.ReadAllText(file));
                         if (loaded != null) _topics = loaded;
                     }
-                    catch
+                    catch (Exception ex)
                     {
                         // fall through to defaults
+                        Logger.Log("PromptCatalog.Load: " + ex.Message);
+                        loadFailed = true;
                     }
                 }
 
@@ -113,9 +115,9 @@ namespace Belnenex
 
                 // The flag is set before saving, and a failed save is only logged. Initialisation
                 // therefore always completes once per process, and the normalised data is written
-                // back on every start.
+                // back on every start whose load did not fail.
                 _initialized = true;
-                Save_NoLock();
+                if (!loadFailed) Save_NoLock();
             }
             finally
             {
