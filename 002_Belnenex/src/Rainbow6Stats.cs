@@ -164,6 +164,7 @@ namespace Belnenex
                         avgStats.team_score += match.team_score;
                         avgStats.ping += match.ping;
                         avgStats.round_wins += match.round_wins;
+                        avgStats.rounds += match.rounds;
                     }
                 }
 
@@ -183,6 +184,7 @@ namespace Belnenex
                     avgStats.team_score = avgStats.team_score / MatchCount;
                     avgStats.ping = avgStats.ping / MatchCount;
                     avgStats.round_wins = avgStats.round_wins / MatchCount;
+                    avgStats.rounds = avgStats.rounds / MatchCount;
                 }
             }
             catch (Exception ex)
