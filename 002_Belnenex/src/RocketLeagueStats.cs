@@ -536,7 +536,7 @@ namespace Belnenex
                                             // The team's score is only recorded by name once the
                                             // team name is known. A team_score event that arrives
                                             // before the team event updates team_score only.
-                                            if (cms.teamname != null)
+                                            if (!string.IsNullOrEmpty(cms.teamname))
                                             {
                                                 cms.teamscores[cms.teamname] = intvalue;
                                             }
@@ -877,7 +877,7 @@ namespace Belnenex
                                                 // The win comes from teamscores. Both the team's own
                                                 // score and the opponent's score are read back from
                                                 // that same dictionary, so all three agree.
-                                                cms.bwin = IsWinningTeam(cms.teamscores, cms.teamname);
+                                                cms.bwin = cms.teamscores.Count > 0 && IsWinningTeam(cms.teamscores, cms.teamname);
                                                 cms.team_score = FindTeamScore(cms.teamscores, cms.teamname);
                                                 cms.opponent_score = FindOpponentScore(cms.teamscores, cms.teamname);
                                             }
