@@ -202,11 +202,8 @@ namespace Belnenex
                 int usableWidth = windowRect.Right - windowRect.Left;
                 int usableHeight = windowRect.Bottom - windowRect.Top;
 
-                // DPI scale
-                float dpiScale = GetDpiForWindow(hWnd) / 96f;
-
-                int fullWidth = Math.Max(1, (int)Math.Round(usableWidth * dpiScale));
-                int fullHeight = Math.Max(1, (int)Math.Round(usableHeight * dpiScale));
+                int fullWidth = Math.Max(1, usableWidth);
+                int fullHeight = Math.Max(1, usableHeight);
 
                 using (var original = new Bitmap(fullWidth, fullHeight, PixelFormat.Format32bppArgb))
                 {
