@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Pipes;
 using System.Security.AccessControl;
@@ -17,13 +18,14 @@ namespace Belnenex
     {
         private const string PipeName = "EvneZoPipe";
         /// <summary>
-        /// Limit is measured in characters of one line, and it is checked only after ReadLineAsync
-        /// has buffered the whole line.
+        /// Limit is measured in characters of one line, and it is checked while the line is read,
+        /// so no more than that is buffered.
         /// </summary>
         private const int MaxMessageSize = 64 * 1024; // 64KB guard
 
         private readonly WebSocketServer _server;   // reuse your existing handler
         private readonly byte[] _secret;
+        private readonly ConcurrentDictionary<string, long> _seenSignatures = new ConcurrentDictionary<string, long>(StringComparer.Ordinal);
 
         /// <summary>
         /// Both arguments are required; the secret is the HMAC key that every client must share.
@@ -122,7 +124,7 @@ namespace Belnenex
 
                 while (!ct.IsCancellationRequested && pipe.IsConnected)
                 {
-                    var line = await reader.ReadLineAsync().ConfigureAwait(false);
+                    var line = await ReadLineLimitedAsync(reader, MaxMessageSize).ConfigureAwait(false);
                     // Null means the client closed its end.
                     if (line == null) break;
 
@@ -191,6 +193,24 @@ namespace Belnenex
             }
         }
 
+        private static async Task<string> ReadLineLimitedAsync(StreamReader reader, int max)
+        {
+            var sb = new System.Text.StringBuilder();
+            var buf = new char[1];
+            while (true)
+            {
+                int n = await reader.ReadAsync(buf, 0, 1).ConfigureAwait(false);
+                if (n == 0) return sb.Length == 0 ? null : sb.ToString();
+                if (buf[0] == '\n')
+                {
+                    if (sb.Length > 0 && sb[sb.Length - 1] == '\r') sb.Length--;
+                    return sb.ToString();
+                }
+                sb.Append(buf[0]);
+                if (sb.Length > max + 1) return sb.ToString();
+            }
+        }
+
         /// <summary>
         /// Envelope is accepted only if its timestamp is within 300 seconds of now, in either
         /// direction, and its HMAC-SHA256 matches.
@@ -201,8 +221,8 @@ namespace Belnenex
 
             // Replay protection: 5 minutes
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            // Only the age is checked; the nonce is signed but not remembered, so the same
-            // envelope is accepted again inside the window.
+            // The age is checked here; accepted envelopes are remembered until they expire, so the
+            // same envelope is rejected inside the window.
             if (Math.Abs(now - msg.Timestamp) > 300)
                 return false;
 
@@ -215,7 +235,12 @@ namespace Belnenex
             string computed = Convert.ToBase64String(raw);
 
             // Signature must be the Base64 of the hash, compared case-sensitively.
-            return string.Equals(computed, msg.Signature, StringComparison.Ordinal);
+            if (!string.Equals(computed, msg.Signature, StringComparison.Ordinal))
+                return false;
+
+            foreach (var kv in _seenSignatures)
+                if (kv.Value < now) _seenSignatures.TryRemove(kv.Key, out _);
+            return _seenSignatures.TryAdd(msg.Signature, msg.Timestamp + 300);
         }
     }
 }
