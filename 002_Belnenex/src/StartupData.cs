@@ -58,7 +58,7 @@ namespace Belnenex
             }
             else
             {
-                bAllowedToSend = true;
+                bAllowedToSend = false;
             }
 
 
