@@ -320,8 +320,8 @@ namespace Belnenex
                         break;
                     case 10:
                         rowstringlist[i].Add("Rank");
-                        // This cell prints the latest rank on both sides of "of".
-                        rowstringlist[i].Add(lastGame.rank.ToString() + " of " + lastGame.rank.ToString());
+                        // This cell prints the latest rank.
+                        rowstringlist[i].Add(lastGame.rank.ToString());
                         rowstringlist[i].Add(Averages.rank.ToString());
                         rowstringlist[i].Add(rrank.ToString() + " of " + TFTmatches.Count.ToString());
                         rowstringlist[i].Add("  ");
