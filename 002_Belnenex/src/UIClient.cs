@@ -217,6 +217,7 @@ namespace Belnenex
                     // The totals are stored before the connection check, so later calls see fresh
                     // data even when nothing was sent.
                     MemoryInstalled = totalmemory;
+                    Monitor.PulseAll(_lock);
 
 
                     if (Server == null || !Server.IsClientConnected(true))
@@ -434,7 +435,7 @@ namespace Belnenex
                     {
                         Logger.Log("UIClient.GetLastUpdate: No games found in the list, updating list");
 
-                        Thread.Sleep(10000);
+                        Monitor.Wait(_lock, 10000);
                     }
 
                     if (lastappInfoExtendedList == null)
@@ -709,8 +710,8 @@ namespace Belnenex
                 }
             }
 
-            // TimePlayed can be a placeholder object for unsupported games with no comparison
-            // list; Convert.ToInt32 then throws, and this method does not catch it.
+            // TimePlayed is null for unsupported games with no comparison list, which gives 0
+            // here.
             GeneralGameData.comptimeplayed = Convert.ToInt32(GetCompMetric(CurrentGame, "TimePlayed") ?? 0);
             
             string jsonSerialized = JsonConvert.SerializeObject(GeneralGameData);
@@ -2129,12 +2130,12 @@ namespace Belnenex
                 if(compGameMetricsList == null)
                 {
                     Logger.Log("GetCompMetric: compGameMetricsList is null");
-                    return new object();
+                    return null;
                 }
                 else if (compGameMetricsList.Count == 0)
                 {
                     Logger.Log("GetCompMetric: compGameMetricsList has no entries");
-                    return new object();
+                    return null;
                 }
                 
                 // The match is a substring test, so "Apex" also matches an entry named "Apex
