@@ -96,12 +96,16 @@ namespace Belnenex
 
                 if (System.IO.File.Exists(fullpath))
                 {
-                    // The password is still in its protected form here, and SaveUserAccount
-                    // protects it again, wrapping the stored value twice.
+                    // The password is still in its protected form here, so it is unprotected
+                    // before SaveUserAccount protects it again.
                     userAccount = Newtonsoft.Json.JsonConvert.DeserializeObject<UserAccount>(AppFile.ReadAllText(fullpath));
                     if (userAccount != null)
                     {
                         userAccount.Token = null;
+                        if (userAccount.Password != null)
+                        {
+                            userAccount.Password = DecryptPassword(Convert.FromBase64String(userAccount.Password));
+                        }
                         userAccount.SaveUserAccount();
                     }
                 }
