@@ -76,8 +76,10 @@ namespace Belnenex
         private static int FindAvailablePort(int startingPort)
         {
             int port = startingPort;
-            while (!IsPortAvailableOnBothLoopbacks(port))
+            while (port <= IPEndPoint.MaxPort && !IsPortAvailableOnBothLoopbacks(port))
                 port++;
+            if (port > IPEndPoint.MaxPort)
+                throw new InvalidOperationException("No free loopback port found.");
             return port;
         }
 
@@ -129,6 +131,7 @@ namespace Belnenex
         {
             // Probe starting at 5002, ensure both 127.0.0.1 and ::1 are free
             Logger.Log("+++++++WSElectron Starting " + DateTime.Now.ToString());
+            try { _pipeCts?.Cancel(); } catch { }
             _pipeCts = new CancellationTokenSource();
 
             var secret = LoadOrCreatePipeSecret();
@@ -184,7 +187,16 @@ namespace Belnenex
                         continue;
                     }
                     Logger.Log("Client connected");
-                    var wsContext = await context.AcceptWebSocketAsync(subProtocol: null).ConfigureAwait(false);
+                    HttpListenerWebSocketContext wsContext;
+                    try
+                    {
+                        wsContext = await context.AcceptWebSocketAsync(subProtocol: null).ConfigureAwait(false);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Log("WebSocket handshake failed: " + ex.Message);
+                        continue;
+                    }
                     string clientId = Guid.NewGuid().ToString();
                     System.Uri uri = context.Request.Url;
                     if (uri != null)
@@ -376,6 +388,7 @@ namespace Belnenex
             var pool = ArrayPool<byte>.Shared;
             var buffer = pool.Rent(128 * 1024);
             var messageBuilder = new StringBuilder(16 * 1024);
+            var decoder = Encoding.UTF8.GetDecoder();
 
             WebSocketReceiveResult result = null;
 
@@ -405,7 +418,9 @@ namespace Belnenex
                         var n = result?.Count ?? 0;
                         if (n > 0)
                         {
-                            messageBuilder.Append(Encoding.UTF8.GetString(buffer, 0, n));
+                            var chars = new char[decoder.GetCharCount(buffer, 0, n, result.EndOfMessage)];
+                            decoder.GetChars(buffer, 0, n, chars, 0, result.EndOfMessage);
+                            messageBuilder.Append(chars);
                         }
 
                         if (result.EndOfMessage)
@@ -788,6 +803,7 @@ namespace Belnenex
             var pool = ArrayPool<byte>.Shared;
             var buffer = pool.Rent(128 * 1024);
             var messageBuilder = new StringBuilder(16 * 1024);
+            var decoder = Encoding.UTF8.GetDecoder();
 
             WebSocketReceiveResult result = null;
 
@@ -817,7 +833,9 @@ namespace Belnenex
                         var n = result?.Count ?? 0;
                         if (n > 0)
                         {
-                            messageBuilder.Append(Encoding.UTF8.GetString(buffer, 0, n));
+                            var chars = new char[decoder.GetCharCount(buffer, 0, n, result.EndOfMessage)];
+                            decoder.GetChars(buffer, 0, n, chars, 0, result.EndOfMessage);
+                            messageBuilder.Append(chars);
                         }
 
                         if (result.EndOfMessage)
