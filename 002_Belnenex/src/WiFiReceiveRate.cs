@@ -4,7 +4,7 @@ using System;
 namespace Belnenex
 {
     /// <summary>
-    /// Rates receive quality from TransmitRate, not ReceiveRate, with the same 50 Mbps line as the
+    /// Rates receive quality from ReceiveRate, with the same 50 Mbps line as the
     /// transmit check.
     /// </summary>
     internal class WiFiReceiveRate : Suggestion
@@ -16,17 +16,17 @@ namespace Belnenex
             Name = "WiFi Receive Rate";
             if (ProcessUtils.GetWiFiInterfaceStats(out WiFiInterfaceStats stats))
             {               
-                if (stats.TransmitRate < 50)
+                if (stats.ReceiveRate < 50)
                 {
                     Value = "Poor";
-                    Optimization = $"Poor WiFi receive rate {stats.TransmitRate} mbps ";
+                    Optimization = $"Poor WiFi receive rate {stats.ReceiveRate} mbps ";
                     Recommendation = "Try a different WiFi channel (rebooting the router will usually cause it to pick another channel).";
                     Enabled = false;
                 }
                 else
                 {
                     Value = "Good";
-                    Optimization = $"Good Wifi Receive rate: {stats.TransmitRate} mbps ";
+                    Optimization = $"Good Wifi Receive rate: {stats.ReceiveRate} mbps ";
                     Recommendation = "Optimal for responsive gaming";
                     Enabled = true;
                 }
