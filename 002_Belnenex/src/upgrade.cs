@@ -197,7 +197,7 @@ namespace Belnenex
             // Append the TARGETDIR parameter
             arguments += $" /TARGETDIR=\"{targetDir}\"";
 
-            ExecuteFile(msiFilePath, " ");
+            ExecuteFile(msiFilePath, arguments);
         }
         /// <summary>
         /// Downloads a file from a URL to a local path synchronously.
