@@ -1127,7 +1127,7 @@ private static void TryClearReadOnly(string root)
                     // InteractiveToken runs in the user's signed-in session with no stored
                     // password, so it works only while that user is signed in.
                     td.Principal.LogonType = TaskLogonType.InteractiveToken; // Interactive for console/RDP
-                    td.Principal.RunLevel = TaskRunLevel.Highest; // Maximum privileges if user is admin
+                    td.Principal.RunLevel = TaskRunLevel.LUA; // Standard user privileges, even if user is admin
 
 
                 string workingDir = Path.GetDirectoryName(filePath);
