@@ -194,7 +194,7 @@ namespace Belnenex {
                     AudioActiveCount += appinfo.AudioActiveCount;
                 }
 
-                if (appinfo.OnBatteryCount > 0)
+                if (appinfo.OnBatterySamples > 0)
                 {
                     OnBatteryCount += appinfo.OnBatteryCount;
                     OnBatterySamples += appinfo.OnBatterySamples;
