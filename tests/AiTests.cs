@@ -62,9 +62,9 @@ public class AiTests : IClassFixture<CloudStandInWithOllama>
         Assert.DoesNotContain("!!!", analysis);
 
         ui.Send("setcurrentgame", "All Games");
-        reply = Analyse(ui, "How are my games going overall?");
+        reply = Analyse(ui, "How are my \"games\" going overall?");
         Assert.Equal("All Games", (string)reply["Game"]);
-        Assert.Contains("You asked: How are my games going overall?", (string)reply["Analysis"]);
+        Assert.Contains("You asked: How are my \"games\" going overall?", (string)reply["Analysis"]);
         var sent = JObject.Parse((string)cloud.Kept("gameplayanalysiscomplete").Last()["Data"]);
         Assert.Equal("All Games", (string)sent["Game"]);
         Assert.Equal("gemini-3.1-flash-lite-preview", (string)sent["Model"]);
@@ -184,7 +184,11 @@ public class AiTests : IClassFixture<CloudStandInWithOllama>
     {
         using var program = Start();
         using var ui = program.Connect();
+        // A stored catalog that does not parse gives the default topics and is left as it is.
+        string catalog = Path.Combine(program.DataDir, "PromptCatalog.json");
+        File.WriteAllText(catalog, "{ not json");
         Assert.NotEmpty(JArray.Parse(ui.Ask("getprompttopics", "", "PromptTopics")));
+        Assert.Equal("{ not json", File.ReadAllText(catalog));
 
         Assert.Equal("Topic 'Aim' added.", ui.Ask("addprompttopic", "Aim", "PromptTopicAdded"));
         Assert.Equal("Topic 'Aim' already exists.", ui.Ask("addprompttopic", "Aim", "PromptTopicAdded"));

@@ -141,7 +141,8 @@ public class GameTests : IClassFixture<GameProgram>
     [Fact]
     public void ApexLegends()
     {
-        var m = Play("21566", E("match_info", "pseudo_match_id", "apex-1"),
+        // A "me" value that is a plain string, not a JSON object, is skipped.
+        var m = Play("21566", E("match_info", "pseudo_match_id", "apex-1"), E("me", "name", "Me"),
             E("match_info", "tabs", J(new { kills = "4", assists = "2", damage = "850", teams = "20", players = "60" })),
             E("match_info", "match_summary", J(new { rank = "3", teams = "20", squadKills = "9" })));
         Assert.Equal(("apex-1", 4f, 850f, 3f, 9f), ((string)m["matchid"], (float)m["kills"], (float)m["damage"], (float)m["rank"], (float)m["squadkills"]));
@@ -150,8 +151,9 @@ public class GameTests : IClassFixture<GameProgram>
     [Fact]
     public void Dota2()
     {
+        // A playing state in the middle of the match keeps the open match.
         var m = Play("7314", E("match_info", "pseudo_match_id", "dota-1"), E("me", "team", "radiant"),
-            E("kill", "kill", new { kills = 5, kill_streak = 3 }), E("death", "death", new { deaths = 2 }),
+            E("game_state_changed", "game_state", "playing"), E("kill", "kill", new { kills = 5, kill_streak = 3 }), E("death", "death", new { deaths = 2 }),
             E("match_info", "match_ended", new { winner = "radiant" }));
         Assert.Equal(("dota-1", 5, 2, 3, true), ((string)m["matchid"], (int)m["kills"], (int)m["deaths"], (int)m["longestkillstreak"], (bool)m["bwin"]));
     }
