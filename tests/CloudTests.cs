@@ -12,7 +12,7 @@ using Newtonsoft.Json.Linq;
 public class CloudStandInServer : IDisposable
 {
     public static readonly string Executable = Path.Combine(ProgramHarness.RepoRoot, "stubs", "CloudStandIn", "bin", ProgramHarness.Configuration, "net10.0", "CloudStandIn");
-    public static readonly string PromptDir = Path.Combine(ProgramHarness.RepoRoot, "002_Belnenex", "Data");
+    public static readonly string PromptDir = Path.Combine(ProgramHarness.RepoRoot, "Belnenex", "Data");
     private static readonly HttpClient http = new HttpClient();
     private readonly Process process;
 

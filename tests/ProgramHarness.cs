@@ -12,7 +12,7 @@ public sealed class ProgramHarness : IDisposable
 {
     public static readonly string RepoRoot = FindRoot();
     public static readonly string Configuration = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
-    public static readonly string ProgramDir = Path.Combine(RepoRoot, "002_Belnenex", "bin", Configuration, "net10.0");
+    public static readonly string ProgramDir = Path.Combine(RepoRoot, "Belnenex", "bin", Configuration, "net10.0");
     public static readonly string Executable = Path.Combine(ProgramDir, "belnenex");
 
     public string Home { get; }
