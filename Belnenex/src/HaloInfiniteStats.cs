@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Mail;
-using GAMEINFO;
 using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;

@@ -1,9 +1,0 @@
-namespace Belnenex
-{
-    /// <summary>
-    /// Named by FortniteStats' using directive; ExceptionLevel is declared beside Logger.
-    /// </summary>
-    internal static class BriveriaStatsLogs
-    {
-    }
-}

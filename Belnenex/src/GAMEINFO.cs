@@ -1,4 +1,0 @@
-// Named by HaloInfiniteStats' using directive; nothing is taken from it.
-namespace GAMEINFO
-{
-}
