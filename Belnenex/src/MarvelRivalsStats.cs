@@ -219,10 +219,10 @@ namespace Belnenex
             int assistsIndex = allMatches.FindIndex(a => a.assists == lastGame.assists) + 1; // +1 to make it 1-based index
 
             allMatches.Sort((x, y) => (y.damage_block).CompareTo(x.damage_block));
-            int healIndex = allMatches.FindIndex(a => a.damage_block == lastGame.damage_block) + 1; // +1 to make it 1-based index
+            int damageBlockIndex = allMatches.FindIndex(a => a.damage_block == lastGame.damage_block) + 1; // +1 to make it 1-based index
 
             allMatches.Sort((x, y) => (y.total_heal).CompareTo(x.total_heal));
-            int killAssistsIndex = allMatches.FindIndex(a => a.total_heal == lastGame.total_heal) + 1; // +1 to make it 1-based index
+            int totalHealIndex = allMatches.FindIndex(a => a.total_heal == lastGame.total_heal) + 1; // +1 to make it 1-based index
 
             // bMatchActive is set by UpdateMatchStatus above.
             if (this.bMatchActive)
@@ -339,7 +339,7 @@ namespace Belnenex
                             this.rowstringlist[i].Add("Damage Block");
                             this.rowstringlist[i].Add((lastGame.damage_block).ToString("F0"));
                             this.rowstringlist[i].Add(avgStats.damage_block.ToString("F1"));  // Average
-                            this.rowstringlist[i].Add(healIndex.ToString() + " of " + allMatches.Count.ToString());
+                            this.rowstringlist[i].Add(damageBlockIndex.ToString() + " of " + allMatches.Count.ToString());
                             if (CompMatchStats != null)
                             {
                                 this.rowstringlist[i].Add(CompMatchStats.damage_block.ToString("F1"));
@@ -354,7 +354,7 @@ namespace Belnenex
                             this.rowstringlist[i].Add("Total Heal");
                             this.rowstringlist[i].Add((lastGame.total_heal).ToString("F0"));
                             this.rowstringlist[i].Add(avgStats.total_heal.ToString("F1"));  // Average
-                            this.rowstringlist[i].Add(killAssistsIndex.ToString() + " of " + allMatches.Count.ToString());
+                            this.rowstringlist[i].Add(totalHealIndex.ToString() + " of " + allMatches.Count.ToString());
                             if (CompMatchStats != null)
                             {
                                 this.rowstringlist[i].Add(CompMatchStats.total_heal.ToString("F1"));

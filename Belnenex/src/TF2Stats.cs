@@ -126,7 +126,7 @@ namespace Belnenex
         /// </summary>
         public int GetMatchAverages(List<TF2MatchStats> Matches, out TF2MatchStats avgStats, out int wins) 
         {
-            int activeCount = 0;
+            int finishedCount = 0;
             wins = 0;
             avgStats = new TF2MatchStats();
             try
@@ -148,7 +148,7 @@ namespace Belnenex
                         // built.
                         if(m.TimeStamp < DateTime.Now.AddDays(-90))
                             continue;
-                        activeCount++;
+                        finishedCount++;
                         avgStats.AccumulateBaseFrom(m);
                         avgStats.kills += m.kills;
                         avgStats.assists += m.assists;
@@ -161,15 +161,15 @@ namespace Belnenex
                 // With no qualifying matches the sums stay at zero and nothing is divided, so
                 // division by zero cannot occur. Example: kills 10 and 20 over 2 matches give an
                 // average of 15.
-                if( activeCount > 0)
+                if( finishedCount > 0)
                 {
-                    avgStats.FinalizeBaseAverages(activeCount);
-                    avgStats.kills /= activeCount;
-                    avgStats.assists /= activeCount;
-                    avgStats.damage_dealt /= activeCount;
-                    avgStats.pointcaptures /= activeCount;
-                    avgStats.pointdefenses /= activeCount;
-                    avgStats.pointsscored /= activeCount;
+                    avgStats.FinalizeBaseAverages(finishedCount);
+                    avgStats.kills /= finishedCount;
+                    avgStats.assists /= finishedCount;
+                    avgStats.damage_dealt /= finishedCount;
+                    avgStats.pointcaptures /= finishedCount;
+                    avgStats.pointdefenses /= finishedCount;
+                    avgStats.pointsscored /= finishedCount;
                 }
             }
             catch (Exception ex)
@@ -178,7 +178,7 @@ namespace Belnenex
                 avgStats = new TF2MatchStats();
                 return -1;
             }
-            return activeCount;
+            return finishedCount;
         }
         /// <summary>
         /// Returns the averages as JSON only when strictly more than MaxMatches matches qualify.

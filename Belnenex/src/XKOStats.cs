@@ -232,7 +232,7 @@ namespace Belnenex
             });
             // The rank is the first position holding the same value, so ties share the best rank.
             // For example, scores 2, 2, 1 give the last game with a 2 the rank 1.
-            int avgScorePlace = matchlist.FindIndex(a => a.score == lastGame.score) + 1;
+            int scorePlace = matchlist.FindIndex(a => a.score == lastGame.score) + 1;
             matchlist.Sort(delegate (XKOMatchStats x, XKOMatchStats y)
             {
                 // Enemy score and enemy switches sort ascending, so rank 1 means the fewest for
@@ -240,31 +240,31 @@ namespace Belnenex
                 return x.enemyscore.CompareTo(y.enemyscore);
             });
 
-            int avgEnemyScorePlace = matchlist.FindIndex(a => a.enemyscore == lastGame.enemyscore) + 1;
+            int enemyScorePlace = matchlist.FindIndex(a => a.enemyscore == lastGame.enemyscore) + 1;
 
             matchlist.Sort(delegate (XKOMatchStats x, XKOMatchStats y)
             {
                 return y.totalswitches.CompareTo(x.totalswitches);
             });
-            int avgSwitchesPlace = matchlist.FindIndex(a => a.totalswitches == lastGame.totalswitches) + 1;
+            int switchesPlace = matchlist.FindIndex(a => a.totalswitches == lastGame.totalswitches) + 1;
 
             matchlist.Sort(delegate (XKOMatchStats x, XKOMatchStats y)
             {
                 return x.totalenemyswitches.CompareTo(y.totalenemyswitches);
             });
-            int avgEnemySwitchesPlace = matchlist.FindIndex(a => a.totalenemyswitches == lastGame.totalenemyswitches) + 1;
+            int enemySwitchesPlace = matchlist.FindIndex(a => a.totalenemyswitches == lastGame.totalenemyswitches) + 1;
 
             matchlist.Sort(delegate (XKOMatchStats x, XKOMatchStats y)
             {
                 return Math.Max(y.hero1maxcombo, y.hero2maxcombo).CompareTo(Math.Max(x.hero1maxcombo, x.hero2maxcombo));
             });
-            int avgCombosPlace = matchlist.FindIndex(a => Math.Max(a.hero1maxcombo, a.hero2maxcombo) == lastBestCombo) + 1;
+            int combosPlace = matchlist.FindIndex(a => Math.Max(a.hero1maxcombo, a.hero2maxcombo) == lastBestCombo) + 1;
 
             matchlist.Sort(delegate (XKOMatchStats x, XKOMatchStats y)
             {
                 return Math.Max(y.enemyhero1maxcombo, y.enemyhero2maxcombo).CompareTo(Math.Max(x.enemyhero1maxcombo, x.enemyhero2maxcombo));
             });
-            int avgEnemyCombosPlace = matchlist.FindIndex(a => Math.Max(a.enemyhero1maxcombo, a.enemyhero2maxcombo) == lastEnemyBestCombo) + 1;
+            int enemyCombosPlace = matchlist.FindIndex(a => Math.Max(a.enemyhero1maxcombo, a.enemyhero2maxcombo) == lastEnemyBestCombo) + 1;
 
             if (bMatchActive)
             {
@@ -282,7 +282,7 @@ namespace Belnenex
                         rowstringlist[i].Add(avgStats.score.ToString("F1"));
                         // The rank is taken out of the list count, which may include matches older
                         // than 90 days that the averages left out.
-                        rowstringlist[i].Add($"{avgScorePlace} of {matchlist.Count}");
+                        rowstringlist[i].Add($"{scorePlace} of {matchlist.Count}");
 
                         rowstringlist[i].Add(CompMatchStats == null ? " " : CompMatchStats.score.ToString("F1"));
                         break;
@@ -291,7 +291,7 @@ namespace Belnenex
                         rowstringlist[i].Add($"{lastGame.enemyscore:F0}");
 
                         rowstringlist[i].Add($"{avgStats.enemyscore:F1}");
-                        rowstringlist[i].Add($"{avgEnemyScorePlace} of {matchlist.Count}");
+                        rowstringlist[i].Add($"{enemyScorePlace} of {matchlist.Count}");
 
                         rowstringlist[i].Add(CompMatchStats == null ? " " : CompMatchStats.enemyscore.ToString("F1"));
                         break;
@@ -300,7 +300,7 @@ namespace Belnenex
                         rowstringlist[i].Add($"{lastGame.totalswitches:F0}");
 
                         rowstringlist[i].Add($"{avgStats.totalswitches:F1}");
-                        rowstringlist[i].Add($"{avgSwitchesPlace} of {matchlist.Count}");
+                        rowstringlist[i].Add($"{switchesPlace} of {matchlist.Count}");
 
                         rowstringlist[i].Add(CompMatchStats == null ? " " : CompMatchStats.totalswitches.ToString("F1"));
                         break;
@@ -309,7 +309,7 @@ namespace Belnenex
                         rowstringlist[i].Add($"{lastGame.totalenemyswitches:F0}");
 
                         rowstringlist[i].Add($"{avgStats.totalenemyswitches:F1}");
-                        rowstringlist[i].Add($"{avgEnemySwitchesPlace} of {matchlist.Count}");
+                        rowstringlist[i].Add($"{enemySwitchesPlace} of {matchlist.Count}");
 
                         rowstringlist[i].Add(CompMatchStats == null ? " " : CompMatchStats.totalenemyswitches.ToString("F1"));
                         break;
@@ -317,14 +317,14 @@ namespace Belnenex
                         rowstringlist[i].Add("Best Combo");
                         rowstringlist[i].Add(lastBestCombo.ToString("F0"));
                         rowstringlist[i].Add(avgBestCombo.ToString("F1"));
-                        rowstringlist[i].Add($"{avgCombosPlace} of {matchlist.Count}");
+                        rowstringlist[i].Add($"{combosPlace} of {matchlist.Count}");
                         rowstringlist[i].Add(CompMatchStats == null ? " " : Math.Max(CompMatchStats.hero1maxcombo, CompMatchStats.hero2maxcombo).ToString("F1"));
                         break;
                     case 6:
                         rowstringlist[i].Add("Enemy Best Combo");
                         rowstringlist[i].Add(lastEnemyBestCombo.ToString("F0"));
                         rowstringlist[i].Add(avgEnemyBestCombo.ToString("F1"));
-                        rowstringlist[i].Add($"{avgEnemyCombosPlace} of {matchlist.Count}");
+                        rowstringlist[i].Add($"{enemyCombosPlace} of {matchlist.Count}");
                         rowstringlist[i].Add(CompMatchStats == null ? " " : Math.Max(CompMatchStats.enemyhero1maxcombo, CompMatchStats.enemyhero2maxcombo).ToString("F1"));
                         break;
                     case 7:
