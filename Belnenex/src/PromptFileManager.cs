@@ -45,36 +45,36 @@ namespace Belnenex
             // "GameInsightsInfo.txt" before any path is built or checked.
             fileName = Path.GetFileName(fileName);
 
-            string finalFilePath = ProcessUtils.GetFullyQualifiedFileName(fileName, true);
-            string downloadedFilePath = ProcessUtils.GetFullyQualifiedFileName(fileName, false);
+            string downloadedFilePath = ProcessUtils.GetFullyQualifiedFileName(fileName, true);
+            string installFilePath = ProcessUtils.GetFullyQualifiedFileName(fileName, false);
 
             // Creates the directory of the downloaded copy even when this call only reads, so
             // later writes into it need no check of their own.
-            Directory.CreateDirectory(Path.GetDirectoryName(finalFilePath)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(downloadedFilePath)!);
 
             // Enforce approved managed prompt files only
             if (AllowedFiles.Contains(fileName))
             {
                 // A downloaded copy takes priority over the install copy for managed files.
-                if (File.Exists(finalFilePath))
-                    return finalFilePath;
+                if (File.Exists(downloadedFilePath))
+                    return downloadedFilePath;
 
                 // Otherwise fall back to the local install copy.
                 // The startup download flow should replace it with the cloud copy.
-                return downloadedFilePath;
+                return installFilePath;
             }
 
             // Unknown/non-manifest files only come from a local unmanaged install file
-            if (File.Exists(downloadedFilePath))
+            if (File.Exists(installFilePath))
             {
                 Logger.Log("PromptFileManager: using unmanaged install file: " + fileName);
-                return downloadedFilePath;
+                return installFilePath;
             }
 
             Logger.Log("PromptFileManager: unmanaged file not found: " + fileName);
             // Neither copy exists here, yet a path is still returned, so callers must handle a
             // file that is not there.
-            return finalFilePath;
+            return downloadedFilePath;
         }
         
         /// <summary>
@@ -85,24 +85,24 @@ namespace Belnenex
         {
             fileName = Path.GetFileName(fileName);
 
-            string finalFilePath = ProcessUtils.GetFullyQualifiedFileName(fileName, true);
-            string downloadedFilePath = ProcessUtils.GetFullyQualifiedFileName(fileName, false);
+            string downloadedFilePath = ProcessUtils.GetFullyQualifiedFileName(fileName, true);
+            string installFilePath = ProcessUtils.GetFullyQualifiedFileName(fileName, false);
 
-            Directory.CreateDirectory(Path.GetDirectoryName(finalFilePath)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(downloadedFilePath)!);
 
             if (AllowedFiles.Contains(fileName))
             {
-                if (File.Exists(finalFilePath))
-                    return finalFilePath;
-
                 if (File.Exists(downloadedFilePath))
                     return downloadedFilePath;
+
+                if (File.Exists(installFilePath))
+                    return installFilePath;
 
                 return null;
             }
 
-            if (File.Exists(downloadedFilePath))
-                return downloadedFilePath;
+            if (File.Exists(installFilePath))
+                return installFilePath;
 
             return null;
         }
