@@ -56,8 +56,8 @@ namespace Belnenex
 
         public static int GetLatencyForProcess(int processId)
         {
-            int minLatency = -1;
-            int maxLatency = -1;
+            int highestLatency = -1;
+            int failureLatency = -1;
             try
             {
                 var proc = System.Diagnostics.Process.GetProcessById(processId);
@@ -78,8 +78,8 @@ namespace Belnenex
                     {
                         // After a successful table read the result is at least 0, so 0 means no
                         // pinged connection for this process answered. -1 is kept for failures.
-                        if (minLatency == -1)
-                            minLatency = 0;
+                        if (highestLatency == -1)
+                            highestLatency = 0;
                         int structSize = Marshal.SizeOf(typeof(MIB_TCPROW_OWNER_PID));
                         // The table starts with a 4-byte row count, followed directly by the rows,
                         // each 24 bytes (six uints).
@@ -94,12 +94,11 @@ namespace Belnenex
                                 if (row.dwOwningPid == processId)
                                 {
                                     int currentLatency = (int)GetRoundtripTime(row);
-                                    // Despite its name, minLatency holds the highest round-trip
-                                    // time seen. A failed ping returns -1 and never raises it
-                                    // above 0.
-                                    if (currentLatency > minLatency)
+                                    // The highest round-trip time seen is kept. A failed ping
+                                    // returns -1 and never raises it above 0.
+                                    if (currentLatency > highestLatency)
                                     {
-                                        minLatency = currentLatency;
+                                        highestLatency = currentLatency;
                                     }
                                 }
                                 // The row pointer advances on both the success and exception
@@ -117,7 +116,7 @@ namespace Belnenex
                     {
                         // Handle error (e.g., log it)
                         Logger.Log($"Error getting TCP table. Error code: {result}");
-                        return maxLatency;
+                        return failureLatency;
                     }
                 }
                 finally
@@ -129,9 +128,9 @@ namespace Belnenex
             {
                 // Handle error (e.g., log it)
                 Logger.Log("Error: " + ex.Message);
-                return maxLatency;
+                return failureLatency;
             }
-            return minLatency;
+            return highestLatency;
         }
 
         /// <summary>
