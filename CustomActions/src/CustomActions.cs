@@ -1066,7 +1066,7 @@ private static void TryClearReadOnly(string root)
 
 
 
-    private string GetUserSidForSession(int sessionId)
+    private string GetDomainUserForSession(int sessionId)
     {
         if (WTSQuerySessionInformation(IntPtr.Zero, sessionId, WTS_INFO_CLASS.WTSUserName, out IntPtr buffer, out uint bytesReturned))
         {
@@ -1115,15 +1115,15 @@ private static void TryClearReadOnly(string root)
                 Logger.Log("Task definition created");
                 td.RegistrationInfo.Description = "Runs EvneZo application with elevated privileges";
 
-                    string userSid = GetUserSidForSession(sessionId);
-                    if (string.IsNullOrEmpty(userSid))
+                    string domainUser = GetDomainUserForSession(sessionId);
+                    if (string.IsNullOrEmpty(domainUser))
                     {
                         Logger.Log("Unable to retrieve user SID for session " + sessionId);
                         return;
                     }
 
                     // Set the principal to the user account associated with the active session
-                    td.Principal.UserId = userSid;
+                    td.Principal.UserId = domainUser;
                     // InteractiveToken runs in the user's signed-in session with no stored
                     // password, so it works only while that user is signed in.
                     td.Principal.LogonType = TaskLogonType.InteractiveToken; // Interactive for console/RDP
