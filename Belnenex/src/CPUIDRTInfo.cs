@@ -373,9 +373,9 @@ namespace Belnenex
                 String lSensorName="", DeviceName="";
                 int dCounter;
                 int sCounter;
-                float maxValue, avgValue, curValue;
-                int securifierflags;
-                int smalldatasize;
+                float maxValue, minValue, curValue;
+                int sensorId;
+                int rawValue;
                 Int32 cat;
                 // Maps SDK sensor category keys to the type names that TranslateSensorValue uses
                 // to pick a unit.
@@ -396,11 +396,11 @@ namespace Belnenex
                     { 0x10000, "Bandwidth" },
                 };
 
-                smalldatasize = 0;
-                avgValue = 0.0f;
+                rawValue = 0;
+                minValue = 0.0f;
                 maxValue = 0.0f;
                 curValue = 0.0f;
-                securifierflags = 0;
+                sensorId = 0;
                 pSDK.RefreshInformation();
 
                 hardwareList.Clear();
@@ -429,7 +429,7 @@ namespace Belnenex
                                 lSensorName = "";
                                 if (lSensorName != null)
                                 {
-                                    if(pSDK.GetSensorInfos(dCounter, sCounter, cat, ref securifierflags, ref lSensorName, ref smalldatasize, ref curValue, ref avgValue, ref maxValue))
+                                    if(pSDK.GetSensorInfos(dCounter, sCounter, cat, ref sensorId, ref lSensorName, ref rawValue, ref curValue, ref minValue, ref maxValue))
                                     {
                                         // Readings at or below -MAX_FLOAT are skipped, so only
                                         // real values are added.
