@@ -77,8 +77,8 @@ namespace Belnenex
             public List<ApexMatchStats> ReadAllMatches(string gameID, int DaysBack = 90)
                 => this.ReadAllMatches<ApexMatchStats>(gameID, DaysBack);
 
-            public bool WriteAllMatches(List<ApexMatchStats> fortniteMatches, string gameID)
-                => this.WriteAllMatches<ApexMatchStats>(fortniteMatches, gameID);
+            public bool WriteAllMatches(List<ApexMatchStats> apexMatches, string gameID)
+                => this.WriteAllMatches<ApexMatchStats>(apexMatches, gameID);
 
             public bool SendApexMatchToCloud(string gameID)
                 => this.SendMatchToCloud<ApexMatchStats>(gameID);
@@ -128,8 +128,8 @@ namespace Belnenex
 
         public override string GetMatches(int n)
         {
-            ApexMatchStats lifesteal = new ApexMatchStats();
-            return lifesteal.ReadMatches<ApexMatchStats>(gameid, n);
+            ApexMatchStats reader = new ApexMatchStats();
+            return reader.ReadMatches<ApexMatchStats>(gameid, n);
         }
 
         /// <summary>
@@ -207,17 +207,17 @@ namespace Belnenex
         /// </summary>
         public override string GetMatchAvgs(int MaxMatches)
         {
-            ApexMatchStats lifesteal = new ApexMatchStats();
-            List<ApexMatchStats> fortniteMatches = lifesteal.ReadAllMatches(gameid, 90);
+            ApexMatchStats averageStats = new ApexMatchStats();
+            List<ApexMatchStats> apexMatches = averageStats.ReadAllMatches(gameid, 90);
 
             // Get averages.
             int wins = 0;
-            if (GetMatchAverages(fortniteMatches, out lifesteal, out wins) <= MaxMatches)
+            if (GetMatchAverages(apexMatches, out averageStats, out wins) <= MaxMatches)
             {
                 return null;
             }
 
-            return JsonConvert.SerializeObject(lifesteal);
+            return JsonConvert.SerializeObject(averageStats);
         }
 
         /// <summary>
@@ -738,41 +738,41 @@ namespace Belnenex
                                 string jsonString = stats.Value<string>("value");
                                 if (string.IsNullOrEmpty(jsonString) == false)
                                 {
-                                    JObject Cs2Json = JObject.Parse(jsonString);
+                                    JObject tabsJson = JObject.Parse(jsonString);
                                     if (newmatch != null)
                                     {
-                                        if (Cs2Json.ContainsKey("kills") && Cs2Json["kills"] != null)
+                                        if (tabsJson.ContainsKey("kills") && tabsJson["kills"] != null)
                                         {
-                                            newmatch.kills = Cs2Json.Value<float>("kills");
+                                            newmatch.kills = tabsJson.Value<float>("kills");
                                         }
-                                        if (Cs2Json.ContainsKey("assists") && Cs2Json["assists"] != null)
+                                        if (tabsJson.ContainsKey("assists") && tabsJson["assists"] != null)
                                         {
-                                            newmatch.assists = Cs2Json.Value<float>("assists");
+                                            newmatch.assists = tabsJson.Value<float>("assists");
                                         }
-                                        if (Cs2Json.ContainsKey("damage") && Cs2Json["damage"] != null)
+                                        if (tabsJson.ContainsKey("damage") && tabsJson["damage"] != null)
                                         {
-                                            newmatch.damage = Cs2Json.Value<float>("damage");
+                                            newmatch.damage = tabsJson.Value<float>("damage");
                                         }
                                         // Cash is read only when its value is a non-empty string,
                                         // unlike the other fields, which only need to be present.
-                                        if (string.IsNullOrEmpty(Cs2Json.Value<string>("cash")) == false)
+                                        if (string.IsNullOrEmpty(tabsJson.Value<string>("cash")) == false)
                                         {
-                                            newmatch.cash = Cs2Json.Value<float>("cash");
+                                            newmatch.cash = tabsJson.Value<float>("cash");
                                         }
-                                        if (Cs2Json.ContainsKey("teams") && Cs2Json["teams"] != null)
+                                        if (tabsJson.ContainsKey("teams") && tabsJson["teams"] != null)
                                         {
-                                            newmatch.teamsalive = Cs2Json.Value<float>("teams");
+                                            newmatch.teamsalive = tabsJson.Value<float>("teams");
                                             if (newmatch.totalteams == -1)
                                             {
-                                                newmatch.totalteams = Cs2Json.Value<float>("teams");
+                                                newmatch.totalteams = tabsJson.Value<float>("teams");
                                             }
                                         }
-                                        if (Cs2Json.ContainsKey("players") && Cs2Json["players"] != null)
+                                        if (tabsJson.ContainsKey("players") && tabsJson["players"] != null)
                                         {
-                                            newmatch.playersalive = Cs2Json.Value<float>("players");
+                                            newmatch.playersalive = tabsJson.Value<float>("players");
                                             if (newmatch.totalplayers == -1)
                                             {
-                                                newmatch.totalplayers = Cs2Json.Value<float>("players");
+                                                newmatch.totalplayers = tabsJson.Value<float>("players");
                                             }
                                         }
                                     }
@@ -824,19 +824,19 @@ namespace Belnenex
                                     {
                                         if (newmatch != null)
                                         {
-                                            JObject cs2Json = JObject.Parse(jsonString);
-                                            if (cs2Json.ContainsKey("rank") && cs2Json["rank"] != null)
+                                            JObject summaryJson = JObject.Parse(jsonString);
+                                            if (summaryJson.ContainsKey("rank") && summaryJson["rank"] != null)
                                             {
-                                                newmatch.rank = cs2Json.Value<float>("rank");
+                                                newmatch.rank = summaryJson.Value<float>("rank");
                                             }
-                                            if (cs2Json.ContainsKey("teams") && cs2Json["teams"] != null)
+                                            if (summaryJson.ContainsKey("teams") && summaryJson["teams"] != null)
                                             {
-                                                newmatch.teamsalive = cs2Json.Value<float>("teams");
+                                                newmatch.teamsalive = summaryJson.Value<float>("teams");
                                             }
 
-                                            if (cs2Json.ContainsKey("squadKills") && cs2Json["squadKills"] != null)
+                                            if (summaryJson.ContainsKey("squadKills") && summaryJson["squadKills"] != null)
                                             {
-                                                newmatch.squadkills = cs2Json.Value<float>("squadKills");
+                                                newmatch.squadkills = summaryJson.Value<float>("squadKills");
                                             }
 
                                             Logger.Log("Apex Legends Match Summary found, Rank = " + newmatch.rank.ToString() +

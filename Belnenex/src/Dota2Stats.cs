@@ -1168,9 +1168,9 @@ namespace Belnenex
             {
                 return ReadAllMatches<Dota2MatchStats>(gameID, DaysBack);
             }
-            public bool WriteAllMatches(List<Dota2MatchStats> lolMatches, string gameID)
+            public bool WriteAllMatches(List<Dota2MatchStats> dota2Matches, string gameID)
             {
-                return WriteAllMatches<Dota2MatchStats>(lolMatches, gameID);
+                return WriteAllMatches<Dota2MatchStats>(dota2Matches, gameID);
             }
             public bool SendDota2MatchToCloud(string gameID)
             {

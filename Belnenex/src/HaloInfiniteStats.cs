@@ -63,9 +63,9 @@ namespace Belnenex
             {
                 return ReadAllMatches<HaloInfiniteStats.HaloInfiniteMatchStats>(gameID, DaysBack);
             }
-            public bool WriteAllMatches(List<HaloInfiniteStats.HaloInfiniteMatchStats> cs2Matches, string gameID)
+            public bool WriteAllMatches(List<HaloInfiniteStats.HaloInfiniteMatchStats> haloMatches, string gameID)
             {
-                return WriteAllMatches<HaloInfiniteStats.HaloInfiniteMatchStats>(cs2Matches, gameID);
+                return WriteAllMatches<HaloInfiniteStats.HaloInfiniteMatchStats>(haloMatches, gameID);
             }
 
             public bool SendHaloInfiniteMatchToCloud(string gameID)
@@ -105,21 +105,21 @@ namespace Belnenex
         /// </summary>
         public override bool IsBadMatch(IMatchStats match)
         {
-            if (!(match is HaloInfiniteStats.HaloInfiniteMatchStats cs2Match)) { return true; }
-            return (cs2Match.score == 0 &&
-                cs2Match.roundswon == 0 &&
-                cs2Match.roundstied == 0 &&
-                cs2Match.personalscore == 0 &&
-                cs2Match.kills == 0 &&
-                cs2Match.deaths == 0 &&
-                cs2Match.assists == 0 &&
-                cs2Match.suicides == 0 &&
-                cs2Match.betrayals == 0 &&
-                cs2Match.bestkillingspree == 0 &&
-                cs2Match.headshots == 0 &&
-                cs2Match.meleekills == 0 &&
-                cs2Match.grenadekills == 0 &&
-                cs2Match.powerweaponkills == 0);
+            if (!(match is HaloInfiniteStats.HaloInfiniteMatchStats haloMatch)) { return true; }
+            return (haloMatch.score == 0 &&
+                haloMatch.roundswon == 0 &&
+                haloMatch.roundstied == 0 &&
+                haloMatch.personalscore == 0 &&
+                haloMatch.kills == 0 &&
+                haloMatch.deaths == 0 &&
+                haloMatch.assists == 0 &&
+                haloMatch.suicides == 0 &&
+                haloMatch.betrayals == 0 &&
+                haloMatch.bestkillingspree == 0 &&
+                haloMatch.headshots == 0 &&
+                haloMatch.meleekills == 0 &&
+                haloMatch.grenadekills == 0 &&
+                haloMatch.powerweaponkills == 0);
         }
         public override string GetMatches(int n)
         {

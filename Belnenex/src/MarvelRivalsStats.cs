@@ -996,10 +996,10 @@ namespace Belnenex
                 return base.ReadAllMatches<MarvelRivalsMatchStats>(gameID, DaysBack);
                 
             }
-            public bool WriteAllMatches(List<MarvelRivalsMatchStats> cs2Matches, string gameID)
+            public bool WriteAllMatches(List<MarvelRivalsMatchStats> marvelRivalsMatches, string gameID)
             {
 
-                return base.WriteAllMatches(cs2Matches, gameID);
+                return base.WriteAllMatches(marvelRivalsMatches, gameID);
 
 
             }

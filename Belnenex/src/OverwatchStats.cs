@@ -700,9 +700,9 @@ namespace Belnenex
                 return base.ReadAllMatches<OverwatchMatchStats>(gameID, DaysBack);
             }
 
-            public bool WriteAllMatches(List<OverwatchMatchStats> lolMatches, string gameID)
+            public bool WriteAllMatches(List<OverwatchMatchStats> overwatchMatches, string gameID)
             {
-                return base.WriteAllMatches<OverwatchMatchStats>(lolMatches, gameID);
+                return base.WriteAllMatches<OverwatchMatchStats>(overwatchMatches, gameID);
             }
 
             public bool SendOverwatchMatchToCloud(string gameID)

@@ -71,9 +71,9 @@ namespace Belnenex
             {
                 return ReadAllMatches<Rainbow6MatchStats>(gameID, DaysBack);
             }
-            public bool WriteAllMatches(List<Rainbow6MatchStats> cs2Matches, string gameID)
+            public bool WriteAllMatches(List<Rainbow6MatchStats> rainbow6Matches, string gameID)
             {
-                return WriteAllMatches<Rainbow6MatchStats>(cs2Matches, gameID);
+                return WriteAllMatches<Rainbow6MatchStats>(rainbow6Matches, gameID);
             }
             public bool SendRainbow6MatchToCloud(string gameID)
             {

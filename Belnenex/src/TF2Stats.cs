@@ -65,9 +65,9 @@ namespace Belnenex
             {
                 return base.ReadAllMatches<TF2MatchStats>(gameID, DaysBack);
             }
-            public bool WriteAllMatches(List<TF2MatchStats> cs2Matches, string gameID)
+            public bool WriteAllMatches(List<TF2MatchStats> tf2Matches, string gameID)
             {
-                return base.WriteAllMatches<TF2MatchStats>(cs2Matches, gameID);
+                return base.WriteAllMatches<TF2MatchStats>(tf2Matches, gameID);
             }
             public bool SendTF2MatchToCloud(string gameID)
             {

@@ -1021,9 +1021,9 @@ namespace Belnenex
                 return ReadAllMatches<ValorantMatchStats>(gameID, DaysBack);
             }
 
-            public bool WriteAllMatches(List<ValorantMatchStats> cs2Matches, string gameID)
+            public bool WriteAllMatches(List<ValorantMatchStats> valorantMatches, string gameID)
             {
-                return WriteAllMatches<ValorantMatchStats>(cs2Matches, gameID);
+                return WriteAllMatches<ValorantMatchStats>(valorantMatches, gameID);
             }
             public bool SendValorantMatchToCloud(string gameID)
             {
