@@ -211,11 +211,11 @@ namespace Belnenex
             {
                 if (FPSSamples > 1)
                 {
-                    fpsavg = (int)FPS / (int)FPSSamples;
+                    fpsavg = FPS / FPSSamples;
                 }
                 else
                 {
-                    fpsavg = (int)FPS;
+                    fpsavg = FPS;
                 }
             }
             catch (Exception ex)
@@ -231,11 +231,11 @@ namespace Belnenex
             {
                 if (SignalSamples > 1)
                 {
-                    signal = (int)Signal / (int)SignalSamples;
+                    signal = Signal / SignalSamples;
                 }
                 else
                 {
-                    signal = (int)Signal;
+                    signal = Signal;
                 }
             }
             catch (Exception ex)
@@ -252,11 +252,11 @@ namespace Belnenex
             {
                 if (LatencySamples > 1)
                 {
-                    latency = (int)Latency / (int)LatencySamples;
+                    latency = Latency / LatencySamples;
                 }
                 else
                 {
-                    latency = (int)Latency;
+                    latency = Latency;
                 }
             }
             catch (Exception ex)

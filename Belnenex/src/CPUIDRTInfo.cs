@@ -483,7 +483,7 @@ namespace Belnenex
                     if (!sensorData.Name.Contains("Total") && !sensorData.Name.Contains("Bus Speed"))
                     {
                         averagecounter++;
-                        averagetotal += (float)sensorData.CurValue;
+                        averagetotal += sensorData.CurValue;
 
                         if (sensorData.Type == "SmallData")
                         {
@@ -525,7 +525,7 @@ namespace Belnenex
                             groupAvgSensorDataList.Add(avgsd);
 
                             averagecounter = 1;
-                            averagetotal = (float)sensorData.CurValue;
+                            averagetotal = sensorData.CurValue;
                         }
                         else
                         {

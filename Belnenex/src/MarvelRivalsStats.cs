@@ -693,7 +693,7 @@ namespace Belnenex
                                                 }
                                                 if (playerInfoObj.ContainsKey("team"))
                                                 {
-                                                    curstats.team = (int)playerInfoObj.Value<int>("team");
+                                                    curstats.team = playerInfoObj.Value<int>("team");
                                                 }
                                                 // Kills, deaths and assists only ever grow. A later,
                                                 // lower snapshot is logged and ignored. For example,
@@ -702,7 +702,7 @@ namespace Belnenex
                                                 // value unchanged.
                                                 if (playerInfoObj.ContainsKey("kills") && playerInfoObj.Value<float>("kills") > curstats.kills)
                                                 {
-                                                    curstats.kills = (float)playerInfoObj.Value<float>("kills");
+                                                    curstats.kills = playerInfoObj.Value<float>("kills");
                                                 }
                                                 else
                                                 {
@@ -710,7 +710,7 @@ namespace Belnenex
                                                 }
                                                 if (playerInfoObj.ContainsKey("deaths") && playerInfoObj.Value<float>("deaths") > curstats.deaths)
                                                 {
-                                                    curstats.deaths = (float)playerInfoObj.Value<float>("deaths");
+                                                    curstats.deaths = playerInfoObj.Value<float>("deaths");
                                                 }
                                                 else
                                                 {
@@ -718,7 +718,7 @@ namespace Belnenex
                                                 }
                                                 if (playerInfoObj.ContainsKey("assists") && playerInfoObj.Value<float>("assists") > curstats.assists)
                                                 {
-                                                    curstats.assists = (float)playerInfoObj.Value<float>("assists");
+                                                    curstats.assists = playerInfoObj.Value<float>("assists");
                                                 }
                                                 else
                                                 {
@@ -753,15 +753,15 @@ namespace Belnenex
                                             // row says.
                                             if (playerstatusObj.ContainsKey("damage_dealt"))
                                             {
-                                                curstats.damage_dealt = (float)playerstatusObj.Value<float>("damage_dealt");
+                                                curstats.damage_dealt = playerstatusObj.Value<float>("damage_dealt");
                                             }
                                             if (playerstatusObj.ContainsKey("damage_block"))
                                             {
-                                                curstats.damage_block = (float)playerstatusObj.Value<float>("damage_block");
+                                                curstats.damage_block = playerstatusObj.Value<float>("damage_block");
                                             }
                                             if (playerstatusObj.ContainsKey("total_heal"))
                                             {
-                                                curstats.total_heal = (float)playerstatusObj.Value<float>("total_heal");
+                                                curstats.total_heal = playerstatusObj.Value<float>("total_heal");
                                             }
 
                                         }

@@ -529,7 +529,7 @@ namespace Belnenex
 
                 // Current and average memory both use the session value. There is no live memory
                 // reading on this path.
-                matchStats.CurrenMemoryUsed = (float)(gameRecord.GetMemoryUsed(MemoryInstalled)); //Used for Upload Sys Metrics
+                matchStats.CurrenMemoryUsed = gameRecord.GetMemoryUsed(MemoryInstalled); //Used for Upload Sys Metrics
 				matchStats.AverageMemoryUsed = gameRecord.GetMemoryUsed(MemoryInstalled); //Used for Upload Sys Metrics
 
                 matchStats.CurrentSignalStrength = gameRecord.SignalCurrent;

@@ -252,7 +252,7 @@ namespace EvneZoService
             {
                 if (FPSSamples > 1)
                 {
-                    RetVal = FPS / (int)FPSSamples;
+                    RetVal = FPS / FPSSamples;
                 }
                 else
                 {
@@ -273,7 +273,7 @@ namespace EvneZoService
             {
                 if (SignalSamples > 1)
                 {
-                    RetVal = Signal / (int)SignalSamples;
+                    RetVal = Signal / SignalSamples;
                 }
                 else
                 {
