@@ -1753,8 +1753,7 @@ namespace Belnenex
                 //------------------------------------------------------------------------
 
 
-                string promptDir = PromptFileManager.GetPromptFilePath(filename);
-                string filePath = promptDir;
+                string filePath = PromptFileManager.GetPromptFilePath(filename);
                 if (File.Exists(filePath))
                 {
                     try
@@ -1841,8 +1840,7 @@ namespace Belnenex
                 //------------------------------------------------------------------------
 
 
-                string promptDir = PromptFileManager.GetPromptFilePath("AlienInsightsIntro.txt");
-                string filePath = promptDir;
+                string filePath = PromptFileManager.GetPromptFilePath("AlienInsightsIntro.txt");
                 if (File.Exists(filePath))
                 {
                     try
@@ -1929,8 +1927,7 @@ namespace Belnenex
                 //------------------------------------------------------------------------
 
 
-                string promptDir = PromptFileManager.GetPromptFilePath("GameInsightsInfo.txt");
-                string filePath = promptDir;
+                string filePath = PromptFileManager.GetPromptFilePath("GameInsightsInfo.txt");
                 if (File.Exists(filePath))
                 {
                     try
@@ -2996,9 +2993,8 @@ namespace Belnenex
                     Logger.Log("LLMObject.GetQueryHistory: Error loading Query History: " + ex.Message, null);
                 }
             }
-            // Matches MaxHistory; the startup parse falls back to MaxHistory too if the file text
-            // is not a number.
-            return "5"; // Default value
+            // The startup parse falls back to MaxHistory too if the file text is not a number.
+            return MaxHistory.ToString(); // Default value
         }
 
         //*******************************************
