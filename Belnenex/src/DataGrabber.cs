@@ -181,7 +181,7 @@ namespace Belnenex
         }
 
         readonly int SampleRate = 30000;
-        readonly private int MaxDays = 90;
+        private const int MaxDays = 90;
         private FPSCalc objFPSCalc = new FPSCalc();
 
         private static int fpsLatencyCounter = 0;
@@ -1430,9 +1430,9 @@ namespace Belnenex
 
             int totalrecords = 0;
             int prunedRecords = 0;
-            // Fixed 90-day window, matching MaxDays. For example, loading on the 100th day of the
+            // The MaxDays window. For example, loading on the 100th day of the
             // year drops records that ended before about the 10th.
-            DateTime completecutoffDate = DateTime.Now.AddDays(-90);
+            DateTime completecutoffDate = DateTime.Now.AddDays(-MaxDays);
 
 
             var filePath = ProcessUtils.GetFullyQualifiedFileName(AppInfoFileName, true);
