@@ -168,7 +168,7 @@ namespace Belnenex
             // request.
             string url = apiUrlprefix + "/api/Auth/register";
             string responseString = "";
-            string usernameresponse = "Error";
+            string status = "Error";
 
             try 
             {
@@ -192,7 +192,7 @@ namespace Belnenex
                         break;
                     default:
                         Logger.Log("SendCreateUser: Invalid command", null);
-                        return (usernameresponse, "SendCreateUser: Invalid command");
+                        return (status, "SendCreateUser: Invalid command");
 
                 }
 
@@ -211,22 +211,22 @@ namespace Belnenex
 
                     if (response.IsSuccessStatusCode)
                     {
-                        usernameresponse = "success";
+                        status = "success";
                         Logger.Log("SendAccountCommand success: " + response.Content.ReadAsStringAsync().GetAwaiter().GetResult(), null);
                     }
                     else
                     {
                         // On a non-success status the first tuple item stays "Error" while the
                         // second carries the server's decoded message.
-                        Logger.Log("SendCreateUser failed: " + usernameresponse, null);
+                        Logger.Log("SendCreateUser failed: " + status, null);
                     }
-                    return (usernameresponse, responseString);
+                    return (status, responseString);
                 }
             }
             catch (Exception ex)
             {
                 Logger.Log("SendCreateUser exception: " + ex.Message, null);
-                return (usernameresponse, ex.Message);
+                return (status, ex.Message);
             }
         }
         //Generate Referral link

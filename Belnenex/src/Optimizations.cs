@@ -79,16 +79,16 @@ namespace Belnenex
                 if (File.Exists("PerformanceSettings.json"))
                 {
                     //  If the settings are the same, then return
-                    var exitingSettings = AppFile.ReadAllText("PerformanceSettings.json");
+                    var existingSettings = AppFile.ReadAllText("PerformanceSettings.json");
                     // Identical text means nothing changed, so the file is left as it is and the
                     // result is still true.
-                    if (exitingSettings == jsonString)
+                    if (existingSettings == jsonString)
                     {
                         bSendChanges = false;
                     }
                     else
                     {
-                        priorSettings = JsonConvert.DeserializeObject<List<PerformanceSetting>>(exitingSettings);
+                        priorSettings = JsonConvert.DeserializeObject<List<PerformanceSetting>>(existingSettings);
                     }
                     Logger.Log($"PerformanceSettings.json found.  Send to cloud:{bSendChanges}");
                 }

@@ -189,7 +189,7 @@ namespace Belnenex
         }
 
 
-        public static void RunUpgrade(string msiFilePath, string arguments = "")
+        public static void RunUpgrade(string installerFilePath, string arguments = "")
         {
             // Get the current base directory
             string targetDir = AppDomain.CurrentDomain.BaseDirectory;
@@ -197,7 +197,7 @@ namespace Belnenex
             // Append the TARGETDIR parameter
             arguments += $" /TARGETDIR=\"{targetDir}\"";
 
-            ExecuteFile(msiFilePath, arguments);
+            ExecuteFile(installerFilePath, arguments);
         }
         /// <summary>
         /// Downloads a file from a URL to a local path synchronously.
