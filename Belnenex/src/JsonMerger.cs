@@ -67,7 +67,7 @@ namespace Belnenex
                 }
                 Logger.Log("MergeLists: " + c.ToString() + " records merged");
                 var mergedRecords = mergedData.Values
-                    .Select(record => RemoveField(record, matchingField.ToLower())) // Ensure matchingField is also lowercased for comparison
+                    .Select(record => RemoveField(record, matchingField))
                     .ToList();
 
                 // Optional sorting by orderByField
