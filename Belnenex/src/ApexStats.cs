@@ -656,27 +656,27 @@ namespace Belnenex
                         {
                             try
                             {
-                            if (string.IsNullOrEmpty(stats.Value<string>("value")) == false)
-                            {
-                                string jsonString = stats.Value<string>("value");
-                                if (jsonString != null)
+                                if (string.IsNullOrEmpty(stats.Value<string>("value")) == false)
                                 {
-                                    JObject CurrnetMatchJson = JObject.Parse(jsonString);
-                                    numstatsread++;
-                                    if (newmatch != null)
+                                    string jsonString = stats.Value<string>("value");
+                                    if (jsonString != null)
                                     {
-                                        if (CurrnetMatchJson.ContainsKey("ultimate_cooldown") && CurrnetMatchJson["ultimate_cooldown"] != null)
+                                        JObject CurrnetMatchJson = JObject.Parse(jsonString);
+                                        numstatsread++;
+                                        if (newmatch != null)
                                         {
-                                            newmatch.ultimate_cooldown = CurrnetMatchJson.Value<float>("ultimate_cooldown");
-                                        }
+                                            if (CurrnetMatchJson.ContainsKey("ultimate_cooldown") && CurrnetMatchJson["ultimate_cooldown"] != null)
+                                            {
+                                                newmatch.ultimate_cooldown = CurrnetMatchJson.Value<float>("ultimate_cooldown");
+                                            }
 
-                                        if (CurrnetMatchJson.ContainsKey("inUse") && CurrnetMatchJson["inUse"] != null)
-                                        {
-                                            newmatch.weapon = CurrnetMatchJson.Value<string>("inUse");
+                                            if (CurrnetMatchJson.ContainsKey("inUse") && CurrnetMatchJson["inUse"] != null)
+                                            {
+                                                newmatch.weapon = CurrnetMatchJson.Value<string>("inUse");
+                                            }
                                         }
                                     }
                                 }
-                            }
                             }
                             catch (Exception ex)
                             {
