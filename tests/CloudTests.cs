@@ -300,6 +300,19 @@ public class CloudTests : IClassFixture<CloudStandInServer>
         Assert.Equal("", ui.Receive("UpgradeDownloadComplete"));
         Assert.Equal("success", ui.Receive("UpgradeBuild"));
         Assert.Contains("Bypassing signature verification", program.LogText);
+
+        // A release build leaves the marker aside and still refuses the unsigned installer.
+        program.Dispose();
+        using var release = new ProgramHarness();
+        string branchKey = Path.Combine(release.Home, ".mono", "registry", "CurrentUser", "software", "galvitor");
+        Directory.CreateDirectory(branchKey);
+        File.WriteAllText(Path.Combine(branchKey, "values.xml"), "<values><value name=\"Branch\" type=\"string\">Release</value></values>");
+        cloud.PointAt(release);
+        File.WriteAllText(Path.Combine(release.DataDir, "BypassSignatureCheck.txt"), "");
+        release.UseCopy();
+        release.Start("/noui");
+        using var releaseUi = release.Connect();
+        Assert.Equal("failure: Signature Verification Failed.", releaseUi.Ask("upgradebuild", "", "UpgradeBuild"));
     }
 
     [Fact]

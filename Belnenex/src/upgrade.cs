@@ -162,7 +162,8 @@ namespace Belnenex
                 }
 
                 // === Verify signature ===
-                var skipSignatureVerification = File.Exists(ProcessUtils.GetFullyQualifiedFileName("BypassSignatureCheck.txt", true));
+                // The bypass marker is for development builds; a release build always verifies.
+                var skipSignatureVerification = !versioninfo.IsReleaseBuild && File.Exists(ProcessUtils.GetFullyQualifiedFileName("BypassSignatureCheck.txt", true));
                 if (!skipSignatureVerification && !VerifySignature(downloadedFilePath))
                 {
                     Logger.Log("Upgrade Build: Signature verification failed.");
