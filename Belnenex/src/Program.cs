@@ -108,8 +108,6 @@ namespace Belnenex
                 // point is only written to the log by the outer catch.
                 AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
-                RunUI(args);
-
                 Log("Belnenex is running as Admin");
                 objPCLabsMain.OnStart(args);
                 Log("Belnenex Initialization complete");
@@ -117,6 +115,7 @@ namespace Belnenex
                 if (PCLabsMain.IsServerReady())
                 {
                     Log($"STARTUP_MARKER: UILaunchRequested utc={DateTime.UtcNow:O} reason=ServerReady");
+                    RunUI(args);
                 }
                 else
                 {
@@ -214,7 +213,12 @@ namespace Belnenex
                     Process process = processes[0];
                     // Arguments are copied from a running NorlevioLauncher only when the developer
                     // flags file did not already set Flags. The developer flags take precedence.
-                    if (string.IsNullOrEmpty(Flags))
+                    // Only a launcher installed below this program's folder, which only
+                    // administrators can write, hands on its arguments to the elevated UI.
+                    string launcherPath = "";
+                    try { launcherPath = process.MainModule?.FileName ?? ""; }
+                    catch (Exception ex) { Log("RunUI: " + ex.Message); }
+                    if (string.IsNullOrEmpty(Flags) && launcherPath.StartsWith(AppContext.BaseDirectory, StringComparison.OrdinalIgnoreCase))
                         Flags = GetArgumentsForProcess((uint)process.Id);
                 }
 
