@@ -8,6 +8,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Runtime.InteropServices.ComTypes;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -245,14 +247,38 @@ namespace Belnenex
             var path = System.IO.Path.Combine(folder, "PipeSecret.bin");
 
             if (System.IO.File.Exists(path))
+            {
+                RestrictToAdministrators(path);
                 return System.IO.File.ReadAllBytes(path);
+            }
 
             var bytes = new byte[32];
             using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create())
                 rng.GetBytes(bytes);
 
+            // The file is restricted while still empty, before the secret is written to it.
+            System.IO.File.Create(path).Dispose();
+            RestrictToAdministrators(path);
             System.IO.File.WriteAllBytes(path, bytes);
             return bytes;
+        }
+
+        /// <summary>
+        /// The secret admits a pipe client, so the machine-wide folder's default access (every
+        /// user reads) is replaced: only SYSTEM and administrators, elsewhere only the owner.
+        /// </summary>
+        static void RestrictToAdministrators(string path)
+        {
+            if (!OperatingSystem.IsWindows())
+            {
+                System.IO.File.SetUnixFileMode(path, System.IO.UnixFileMode.UserRead | System.IO.UnixFileMode.UserWrite);
+                return;
+            }
+            var security = new FileSecurity();
+            security.SetAccessRuleProtection(true, false);
+            foreach (var sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+                security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid, null), FileSystemRights.FullControl, AccessControlType.Allow));
+            new System.IO.FileInfo(path).SetAccessControl(security);
         }
 
         /// <summary>
