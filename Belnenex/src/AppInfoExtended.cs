@@ -239,10 +239,6 @@ namespace Belnenex {
 
                 BytesSent += appinfo.BytesSent;
                 BytesReceived += appinfo.BytesReceived;
-
-                // AudioActiveCount also grows in the guarded block above, so a positive count is
-                // added twice here.
-                AudioActiveCount += appinfo.AudioActiveCount;
                 
                 if(appinfo.bIsGame)
                 {
