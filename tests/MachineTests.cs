@@ -21,9 +21,12 @@ public class MachineTests
     {
         using var program = new ProgramHarness();
         File.WriteAllText(Path.Combine(program.DataDir, "PingHost.txt"), "no..such..host");
+        // A clock speed kept from an earlier start keeps its value.
+        File.WriteAllText(Path.Combine(program.DataDir, "SysMet.json"), "{\"MaxClockSpeed\":\"3.5 GHz\"}");
         program.Start("/noui");
 
         var sysMet = JObject.Parse(File.ReadAllText(Path.Combine(program.DataDir, "SysMet.json")));
+        Assert.Equal("3.50 GHz", (string)sysMet["MaxClockSpeed"]);
         Assert.Equal(CpuInfo("model name"), (string)sysMet["ProcessorName"]);
         Assert.Equal(File.ReadLines("/proc/cpuinfo").Count(l => l.StartsWith("processor")).ToString(), (string)sysMet["NumberOfThreads"]);
         long memTotalKb = long.Parse(File.ReadLines("/proc/meminfo").First().Split(' ', StringSplitOptions.RemoveEmptyEntries)[1]);

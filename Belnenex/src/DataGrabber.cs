@@ -2440,7 +2440,6 @@ namespace Belnenex
                 if (arrMaxClockSpeed.Length > 0)
                 {
                     float.TryParse(arrMaxClockSpeed[0], out fMaxClockSpeed);
-                    fMaxClockSpeed = fMaxClockSpeed * 1000;
                 }
             }
             return String.Format("{0} GHz", fMaxClockSpeed.ToString("0.00"));
@@ -2858,7 +2857,9 @@ namespace Belnenex
                     bProtected = true;
                     mut.ReleaseMutex();
                     Logger.Log("SerializeAppDataEx: Released Mutex");
-                    appinfo = JsonConvert.SerializeObject(appList);
+                    // UpdateData adds to appList under _appStateLock, so the list is read under it too.
+                    lock (_appStateLock)
+                        appinfo = JsonConvert.SerializeObject(appList);
                     bProtected = false;
                 }
                 else
