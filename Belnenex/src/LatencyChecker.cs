@@ -201,13 +201,12 @@ namespace Belnenex
         }
 
         /// <summary>
-        /// dwRemoteAddr is read as a native uint. The byte order passed to IPAddress comes from
-        /// BitConverter's machine-order bytes, which are then reversed.
+        /// dwRemoteAddr holds the address in network order, read as a native uint; BitConverter's
+        /// machine-order bytes give that order back.
         /// </summary>
         private static IPAddress IPAddressFromUInt(uint address)
         {
             byte[] bytes = BitConverter.GetBytes(address);
-            Array.Reverse(bytes);
             return new IPAddress(bytes);
         }
     }
