@@ -10,6 +10,8 @@ namespace Belnenex
     internal class PowerProfile : Suggestion
     {
         private static string highperformanceprofile;
+        // powercfg /s takes a plan's GUID (or an alias), not its name.
+        private static readonly Dictionary<string, string> profileGuids = new Dictionary<string, string>();
         public PowerProfile()
         {
             var profileName = "";
@@ -60,18 +62,19 @@ namespace Belnenex
             {
                 foreach (var profile in profiles)
                 {
-                    // Returns true when such a plan merely exists in the list, even when it is not
-                    // the active one, and remembers its name for ActionFunction.
-                    if (profile == "High Performance" || profile == "Ultimate Performance" || profile == "Best Performance")
+                    // Returns true when such a plan is the active one, and remembers its name for
+                    // ActionFunction. powercfg writes the built-in plan as "High performance".
+                    if (profile.Equals("High Performance", StringComparison.OrdinalIgnoreCase) || profile.Equals("Ultimate Performance", StringComparison.OrdinalIgnoreCase) || profile.Equals("Best Performance", StringComparison.OrdinalIgnoreCase))
                     {
                         highperformanceprofile = profile;
-                        return true;
+                        if (profile == powerprofile)
+                            return true;
                     }
                 }
             }
 
-            // Reached only when no named high plan exists; the static field may still hold one
-            // from an earlier instance.
+            // Reached when no named high plan is active; the static field may still hold one from
+            // an earlier instance.
             if (highperformanceprofile != null && powerprofile != highperformanceprofile)
                 return false;
 
@@ -129,7 +132,8 @@ namespace Belnenex
                 if (line == null)
                     return profiles;
 
-                if (line.StartsWith("GUID"))
+                // "Power Scheme GUID: <guid>  (<name>)", or a localized label that holds "GUID".
+                if (line.Contains("GUID"))
                 {
                     int startIndex = line.IndexOf("(");
                     int lastIndex = line.LastIndexOf(")");
@@ -139,6 +143,7 @@ namespace Belnenex
                         // names are never recognized as high performance.
                         string profile = line.Substring(startIndex + 1, lastIndex - startIndex - 1).Trim();
                         profiles.Add(profile);
+                        profileGuids[profile] = line.Substring(0, startIndex).Split(':')[^1].Trim();
                     }
                 }
             }
@@ -155,7 +160,7 @@ namespace Belnenex
                 StartInfo =
                 {
                     FileName = "powercfg.exe",
-                    Arguments = "/s " + powerProfile,
+                    Arguments = "/s " + profileGuids.GetValueOrDefault(powerProfile, powerProfile),
                     UseShellExecute = false,
                     CreateNoWindow = true
                 }
