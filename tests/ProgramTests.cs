@@ -95,6 +95,8 @@ public class ProgramTests
         while (DateTime.UtcNow < deadline && !(File.Exists(uiLog) && File.ReadAllText(uiLog).Contains("UpdateSocket")))
             Thread.Sleep(200);
         Assert.Contains("\"CommandType\":\"helloresponse\",\"Data\":\"UpdateSocket\"", File.ReadAllText(uiLog));
+        // The UI is launched once the service and its UI server have started.
+        Assert.True(program.LogText.IndexOf("Initialization complete") < program.LogText.IndexOf("RunUIEntry"), program.LogText);
 
         // A UI that runs already is not started again.
         program.Dispose();
@@ -189,6 +191,13 @@ public class ProgramTests
     }
 
     [Fact]
+    public void LibraryMemoryUsedOfOneSampleIsItsShareOfTheInstalledMemory()
+    {
+        var app = new AppInfo { totalMemory = 4000, Samples = 1 };
+        Assert.Equal(75, app.GetMemoryUsed(16000));
+    }
+
+    [Fact]
     public void NamedPipeRelaysSignedUiMessagesAndRefusesBadSignatures()
     {
         using var program = new ProgramHarness();
@@ -196,7 +205,10 @@ public class ProgramTests
         using var update = program.Connect("/ws/update");
         update.Ask("hello", "", "helloresponse");
 
-        byte[] secret = File.ReadAllBytes(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Harbor Works", "PipeSecret.bin"));
+        string secretFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Harbor Works", "PipeSecret.bin");
+        // Other users cannot read the secret that admits a pipe client.
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(secretFile));
+        byte[] secret = File.ReadAllBytes(secretFile);
         using var pipe = new System.IO.Pipes.NamedPipeClientStream(".", "EvneZoPipe", System.IO.Pipes.PipeDirection.InOut);
         pipe.Connect(10_000);
         var writer = new StreamWriter(pipe) { AutoFlush = true };

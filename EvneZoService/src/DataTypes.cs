@@ -156,15 +156,14 @@ namespace EvneZoService
             float RetVal = 0;
             float Memory = 0;
 
-            // With one sample or fewer, totalMemory is used directly as the fraction and
-            // TotalMemory is ignored.
+            // With one sample or fewer, totalMemory is not divided by Samples.
             if (Samples > 1)
             {
                 Memory = (float)totalMemory / Samples / TotalMemory;
             }
             else
             {
-                Memory = (float)totalMemory;
+                Memory = (float)totalMemory / TotalMemory;
             }
 
             RetVal = (1 - Memory) * 100;
